@@ -39,7 +39,7 @@ namespace CCServerProxies.Content
 		/// midnight keeps writing into the first day's folder. If TMP is unset, the path starts
 		/// with "\TraceServer\" and is resolved against the current drive root.
 		/// </summary>
-		private static volatile string dumpPath = Environment.GetEnvironmentVariable("TMP") + @"\TraceServer\" + DateTime.Now.Year + "_" + DateTime.Now.Month + "_" + DateTime.Now.Day;
+		private static volatile string dumpPath = (Environment.GetEnvironmentVariable("TMP") + @"\TraceServer\" + DateTime.Now.Year + "_" + DateTime.Now.Month + "_" + DateTime.Now.Day).Replace('\\', Path.DirectorySeparatorChar);
 
 		/// <summary>
 		/// Picks the backend for each call. A context with AccessOption None goes to the desktop
@@ -3301,7 +3301,7 @@ namespace CCServerProxies.Content
 
 		//Summary
 		// Make a single table of contents out of several.
-		private static TableOfContents MergeToc(List<TableOfContents> tocs)
+		internal static TableOfContents MergeToc(List<TableOfContents> tocs)
 		{
 			Dictionary<Guid, TOCLibrary> libs = new Dictionary<Guid, TOCLibrary>();
 			Dictionary<Guid, TOCFamily> fams = new Dictionary<Guid, TOCFamily>();
@@ -4050,7 +4050,7 @@ namespace CCServerProxies.Content
 			// Each dump is written as UTF-16 to Input<n>.xml or Output<n>.xml. The folder is
 			// created only before the first output is counted, so it must not be deleted while the
 			// process runs.
-			XmlTextWriter writer = new XmlTextWriter(dumpPath + @"\" + (isInputXML ? "Input" : "Output") + dumpCounter + ".xml", System.Text.Encoding.Unicode);
+			XmlTextWriter writer = new XmlTextWriter(Path.Combine(dumpPath, (isInputXML ? "Input" : "Output") + dumpCounter + ".xml"), System.Text.Encoding.Unicode);
 			xmlDoc.Save(writer);
 			writer.Close();
 			if (!isInputXML)

@@ -616,7 +616,7 @@ namespace CCServerProxies.Cache.Base
                 parsedRaw = this.SerializationFileRaw;
                 parentFolder = CacheUtil.CacheRootFolder;
             }
-            string result = Path.Combine(parentFolder, parsedRaw);
+            string result = Path.Combine(parentFolder, parsedRaw.Replace('\\', Path.DirectorySeparatorChar));
             return result;
         }
 

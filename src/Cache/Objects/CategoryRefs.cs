@@ -34,20 +34,20 @@ namespace CCServerProxies.Cache.Objects
 		/// A category already present is not added again, so duplicates in the input collapse to
 		/// one entry.
 		/// </summary>
-		protected void InternalFromClient(ConvertContext context, Guid key, Category clientObj)
+		protected void InternalFromClient(ConvertContext context, Guid key, Content.Category clientObj)
 		{
 			if (ContainsKey(key) == false)
 				AddToMap(key, Guid.Empty);
 		}
 
-		public static Guid GetKeyFromClient(Category clientObj)
+		public static Guid GetKeyFromClient(Content.Category clientObj)
 		{
 			return clientObj.InternalName;
 		}
 
-		public void FromClient(Category[] objs)
+		public void FromClient(Content.Category[] objs)
 		{
-			FromClient(null, objs, true, new DelegateFromClient<Category>(InternalFromClient), new DelegateGetKeyFromClient<Category>(GetKeyFromClient));
+			FromClient(null, objs, true, new DelegateFromClient<Content.Category>(InternalFromClient), new DelegateGetKeyFromClient<Content.Category>(GetKeyFromClient));
 		}
 		#endregion
 
@@ -64,9 +64,9 @@ namespace CCServerProxies.Cache.Objects
 			return ToClient(null, isFull, new DelegateToClient<Guid>(InternalToClient), out objs);
 		}
 
-		internal void FromClient(Category[] objs, bool isFull)
+		internal void FromClient(Content.Category[] objs, bool isFull)
 		{
-			FromClient(null, objs, isFull, new DelegateFromClient<Category>(InternalFromClient), new DelegateGetKeyFromClient<Category>(GetKeyFromClient));
+			FromClient(null, objs, isFull, new DelegateFromClient<Content.Category>(InternalFromClient), new DelegateGetKeyFromClient<Content.Category>(GetKeyFromClient));
 		}
 	}
 }

@@ -268,7 +268,7 @@ namespace CCServerProxies.Cache.Objects
 			base.OnRemove();
 			try
 			{
-				string fullFileName = string.Format ("{0}\\Families\\{1}.xml", SerializationFolder, Key);
+				string fullFileName = Path.Combine(SerializationFolder, "Families", Key + ".xml");
 				// The aspects are cleared before the file is deleted; any error is swallowed so
 				// removal still completes.
 				FamilyAspects.Clear();

@@ -73,6 +73,11 @@ namespace CCServerProxies.Cache.Utils
 		/// -1 passed to Monitor.TryEnter means waiting without a limit.
 		/// </summary>
 		public const int LOCKTIMEOUT = -1;
+		public const byte NewCCState = Category.STAT_NONTOCCAT;
+		public const byte State_WantParams = Category.STAT_PARAMETERS;
+		public const byte State_WantSubcats = Category.STAT_SUBCATEGORIES;
+		public const byte State_WantAttribs = Category.STAT_ATTRIBUTES;
+		public const byte State_WantChangeTable = Category.STAT_DISPLAYNAMES;
 		#endregion
 		#region Static Members
 		static string m_cacheRootFolder = null;
@@ -90,7 +95,7 @@ namespace CCServerProxies.Cache.Utils
 			{
 				// Avoid resolving the folder every time
 				if (m_cacheRootFolder == null)
-					m_cacheRootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Autodesk\Inventor 2027\Content Center\CMCache\");
+					m_cacheRootFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Autodesk\Inventor 2027\Content Center\CMCache\".Replace('\\', Path.DirectorySeparatorChar));
 
 				return m_cacheRootFolder;
 			} // get
