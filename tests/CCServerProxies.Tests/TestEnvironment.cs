@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 using CCServerProxies.Content;
@@ -37,6 +38,25 @@ namespace CCServerProxies.Tests
 		public KnowledgeLibrary.KnowledgeLibrary CreateLibrary(string name)
 		{
 			return KnowledgeLibraryServiceMethods.AddKnowledgeLibrary(Context, name, Guid.NewGuid(), KnowledgeLibraryServiceMethods.CurrentPartitionId);
+		}
+
+		/// <summary>
+		/// Starts a program of this solution (built beside the tests) with "NAME=value" settings
+		/// added to its environment; its output is redirected.
+		/// </summary>
+		public static Process Start(string projectFolder, string assemblyName, string arguments, params string[] environment)
+		{
+			DirectoryInfo output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+			DirectoryInfo root = output;
+			while (!File.Exists(Path.Combine(root.FullName, "CCServerProxies.sln")))
+				root = root.Parent;
+			string program = Path.Combine(root.FullName, projectFolder, "bin", output.Parent.Name, output.Name, assemblyName + ".dll");
+			ProcessStartInfo info = new ProcessStartInfo("dotnet", "\"" + program + "\" " + arguments);
+			info.RedirectStandardOutput = true;
+			info.UseShellExecute = false;
+			foreach (string setting in environment)
+				info.Environment[setting.Substring(0, setting.IndexOf('='))] = setting.Substring(setting.IndexOf('=') + 1);
+			return Process.Start(info);
 		}
 
 		public static byte[] Utf8(string text)
