@@ -902,8 +902,9 @@ namespace CCServerProxies.Desktop
 		{
 			using (Store store = new Store(libName))
 			{
+				// Not in that domain, or with no name in that language: there is no such category.
 				CategoryRow row = store.Category(new Guid(categoryName));
-				if (row == null || row.Domain != domainName)
+				if (row == null || row.Domain != domainName || NameIn(row.Names, strLanguage) == null)
 					return null;
 				return ToCategory(store, row, strLanguage, getParams, getSubcats, getAttributes);
 			}
