@@ -59,7 +59,8 @@ namespace Example
 
 			KnowledgeLibraryServiceMethods.DeleteLibraryByName(context, libName);
 			Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-			Directory.Delete(folder, true);
+			if (Directory.Exists(folder))
+				Directory.Delete(folder, true);
 			return 0;
 		}
 

@@ -2262,7 +2262,7 @@ namespace CCServerProxies.Content
 						// helper on the category id, and then removes the parameter from that
 						// category.
 						Cache.Objects.Category cat = library.Categories.RecursiveFind(Cache.Objects.CategoryParameter.GetKeyFromClient(internalName));
-						if (cat != null)
+						if (cat != null && cat.Parameters != null)
 						{
 							cat.Parameters.Remove(Cache.Objects.CategoryParameter.GetKeyFromClient(paramInternalName));
 						}

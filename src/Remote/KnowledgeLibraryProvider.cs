@@ -37,12 +37,12 @@ namespace CCServerProxies.Remote
 
 		public KnowledgeLibrary.KnowledgeLibrary[] FindKnowledgeLibrariesByIds(SecurityContext secCtxt, long[] ids)
 		{
-			return (KnowledgeLibrary.KnowledgeLibrary[])Protocol.Call(secCtxt, typeof(KnowledgeLibrary.Interface), "FindKnowledgeLibrariesByIds", ids)[0];
+			return (KnowledgeLibrary.KnowledgeLibrary[])Protocol.Call(secCtxt, typeof(KnowledgeLibrary.Interface), "FindKnowledgeLibrariesByIds", (object)ids)[0];
 		}
 
 		public KnowledgeLibrary.KnowledgeLibrary[] FindKnowledgeLibrariesByNames(SecurityContext secCtxt, string[] libnames)
 		{
-			return (KnowledgeLibrary.KnowledgeLibrary[])Protocol.Call(secCtxt, typeof(KnowledgeLibrary.Interface), "FindKnowledgeLibrariesByNames", libnames)[0];
+			return (KnowledgeLibrary.KnowledgeLibrary[])Protocol.Call(secCtxt, typeof(KnowledgeLibrary.Interface), "FindKnowledgeLibrariesByNames", (object)libnames)[0];
 		}
 
 		public KnowledgeLibrary.KnowledgeLibrary[] FindKnowledgeLibrariesByPartitionId(SecurityContext secCtxt, string partitionId)

@@ -44,14 +44,15 @@ namespace CCServerProxies.Remote
 
 		internal static string Write(string rootName, List<Type> types, List<object> values)
 		{
-			XmlDocument doc = new XmlDocument();
-			doc.AppendChild(doc.CreateElement(rootName));
-			for (int i = 0; i < types.Count; i++)
+			StringBuilder xml = new StringBuilder();
+			using (XmlWriter writer = XmlWriter.Create(xml))
 			{
-				using (XmlWriter writer = doc.DocumentElement.CreateNavigator().AppendChild())
+				writer.WriteStartElement(rootName);
+				for (int i = 0; i < types.Count; i++)
 					new XmlSerializer(types[i]).Serialize(writer, values[i]);
+				writer.WriteEndElement();
 			}
-			return doc.OuterXml;
+			return xml.ToString();
 		}
 
 		internal static List<object> Read(string xml, List<Type> types)
