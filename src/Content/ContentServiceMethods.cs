@@ -3053,6 +3053,7 @@ namespace CCServerProxies.Content
 							// cannot produce it. If GetLibraryInfo returns null, this throws, and
 							// the empty catch below sends the call down the remote path.
 							bReadOnly = libInfo.ReadOnly;
+							strRevisionId = libInfo.RevisionId.ToString();
 
 							//Load cached document
 							rc = libraryList.TocCache.Load(libCheck, strLocale);
@@ -3080,6 +3081,7 @@ namespace CCServerProxies.Content
 					// is reached.
 					libInfo = ProviderInterface(secCtxt).GetLibraryInfo(secCtxt, libName);
 					bReadOnly = libInfo.ReadOnly;
+					strRevisionId = libInfo.RevisionId.ToString();
 				}
 
 				if (libInfo == null)

@@ -174,6 +174,7 @@ namespace CCServerProxies.Tests
 			bool readOnly;
 			XmlDocument doc = Toc(out revision, out readOnly);
 			Assert.False(readOnly);
+			Assert.Equal(ContentServiceMethods.GetTableOfContentsVersion(Ctx, "Lib").ToString(), revision);
 			XmlElement familyNode = (XmlElement)doc.SelectSingleNode("/TableOfContents/Families/Family");
 			Assert.Equal("Bolt", familyNode.GetAttribute("DisplayName"));
 			Assert.Equal("PART", familyNode.GetAttribute("DataType"));
@@ -190,9 +191,11 @@ namespace CCServerProxies.Tests
 			string revision;
 			bool readOnly;
 			Toc(out revision, out readOnly);
+			string first = revision;
 			using (var conn = Desktop.KnowledgeLibraryProvider.OpenLibrary("Lib"))
 				Desktop.KnowledgeLibraryProvider.Execute(conn, "DELETE FROM Parameters; DELETE FROM Categories");
 			Assert.NotNull(Toc(out revision, out readOnly).SelectSingleNode("//Category"));
+			Assert.Equal(first, revision);
 
 			ContentServiceMethods.PublishPackage(Ctx, "Lib", "en-us", TestEnvironment.FamilyPackage(Guid.NewGuid(), "Bolt", "ISO", new Guid[0], ""));
 			XmlDocument fresh = Toc(out revision, out readOnly);

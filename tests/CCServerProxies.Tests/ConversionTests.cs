@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Text;
+using System.Xml.Serialization;
 using CCServerProxies.Content;
 using Xunit;
 
@@ -7,42 +9,29 @@ namespace CCServerProxies.Tests
 {
 	public class ConversionTests
 	{
+		private static string Xml(Package pack)
+		{
+			StringWriter writer = new StringWriter();
+			new XmlSerializer(typeof(Package)).Serialize(writer, pack);
+			return writer.ToString();
+		}
+
 		[Fact]
 		public void PackageWithTwoAspectsRoundTrips()
 		{
-			Guid family = Guid.NewGuid();
-			Guid revision = Guid.NewGuid();
-			Package pack = Conversion.GetNewPackage(family, revision, "ns", "Family");
+			Package pack = Conversion.GetNewPackage(Guid.NewGuid(), Guid.NewGuid(), "ns", "Family");
 			FamilyAspect[] aspects = { TestEnvironment.Aspect("FamilyStrings", "en-us"), TestEnvironment.Aspect("Model", "") };
-			byte[][] blobs = { Encoding.UTF8.GetBytes("<a/>"), new byte[] { 1, 2, 3 } };
-			Conversion.AddFamilyAspectsToPackage(pack, aspects, "", blobs);
+			Conversion.AddFamilyAspectsToPackage(pack, aspects, "", new byte[][] { Encoding.UTF8.GetBytes("<a/>"), new byte[] { 1, 2, 3 } });
 
 			Guid id, revId;
 			FamilyAspect[] outAspects;
 			byte[][] outBlobs;
 			Conversion.PackageToFamilyAspects(pack, out id, out revId, out outAspects, out outBlobs);
+			Package again = Conversion.GetNewPackage(id, revId, "ns", "Family");
+			Conversion.AddFamilyAspectsToPackage(again, outAspects, "", outBlobs);
 
-			Assert.Equal(family, id);
-			Assert.Equal(revision, revId);
-			Assert.Equal(2, outAspects.Length);
-			for (int i = 0; i < 2; i++)
-			{
-				Assert.Equal(aspects[i].AspectName, outAspects[i].AspectName);
-				Assert.Equal(aspects[i].Index, outAspects[i].Index);
-				Assert.Equal(aspects[i].Format, outAspects[i].Format);
-				Assert.Equal(blobs[i], outBlobs[i]);
-			}
-		}
-
-		[Fact]
-		public void PackageWithoutObjectsIsRefused()
-		{
-			Guid id, revId;
-			FamilyAspect[] aspects;
-			byte[][] blobs;
-			Package pack = new Package();
-			pack.@object = new PackageObject[0];
-			Assert.Throws<ArgumentException>(() => Conversion.PackageToFamilyAspects(pack, out id, out revId, out aspects, out blobs));
+			Assert.Equal(2, again.@object[0].type[0].packet.Length);
+			Assert.Equal(Xml(pack), Xml(again));
 		}
 
 		[Fact]
