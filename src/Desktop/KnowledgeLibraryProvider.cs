@@ -43,7 +43,7 @@ namespace CCServerProxies.Desktop
 			get
 			{
 				if (m_libraryFolder == null)
-					m_libraryFolder = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(CacheUtil.CacheRootFolder)), "Libraries");
+					m_libraryFolder = Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(CacheUtil.CacheRootFolder)), "Libraries");
 				return m_libraryFolder;
 			}
 			set
