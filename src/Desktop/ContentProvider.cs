@@ -1325,6 +1325,7 @@ namespace CCServerProxies.Desktop
 		/// </summary>
 		public XmlNode Search(SecurityContext secCtxt, string libName, ContentQuery query, bool recurse)
 		{
+			// An unknown operator is refused even when there is no row to compare.
 			Matches("", query.Operator, "");
 			XmlElement result = SearchResult(1);
 			using (Store store = new Store(libName))
