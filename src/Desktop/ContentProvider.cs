@@ -142,9 +142,15 @@ namespace CCServerProxies.Desktop
 			return info == null ? Guid.Empty : info.LibraryId;
 		}
 
+		private const string INFO_QUERY = "SELECT LibraryId, LibraryName, DisplayName, DefaultLanguage, DisplayVersion, Icon, ReadOnly, RevisionId, SupportsFullText, Attributes FROM Info";
+
 		public LibraryInfo GetLibraryInfo(SecurityContext secCtxt, string libName)
 		{
-			List<object[]> rows = Rows(libName, "SELECT LibraryId, LibraryName, DisplayName, DefaultLanguage, DisplayVersion, Icon, ReadOnly, RevisionId, SupportsFullText, Attributes FROM Info");
+			return ToLibraryInfo(Rows(libName, INFO_QUERY));
+		}
+
+		private static LibraryInfo ToLibraryInfo(List<object[]> rows)
+		{
 			if (rows.Count == 0)
 				return null;
 			object[] row = rows[0];
@@ -591,10 +597,10 @@ namespace CCServerProxies.Desktop
 
 			public Store(string libName)
 			{
-				Info = new ContentProvider().GetLibraryInfo(null, libName);
 				Conn = OpenLibrary(libName);
 				if (Conn == null)
 					return;
+				Info = ToLibraryInfo(ContentProvider.Rows(Conn, INFO_QUERY));
 				Dictionary<Guid, CategoryRow> byName = new Dictionary<Guid, CategoryRow>();
 				foreach (object[] row in ContentProvider.Rows(Conn, "SELECT c.Id, c.InternalName, d.Name, d.Hidden, c.Parent, c.DisplayNameId, c.DisplayNames, c.Icon, c.Attributes, c.Revision, c.LastChange " +
 					"FROM Categories c JOIN Domains d ON d.Id = c.DomainId ORDER BY c.Id"))

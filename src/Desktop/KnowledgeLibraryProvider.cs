@@ -172,9 +172,12 @@ namespace CCServerProxies.Desktop
 
 		private static void RunOnLibrary(string libraryName, string sql)
 		{
-			Existing(libraryName);
 			using (SqliteConnection conn = OpenLibrary(libraryName))
+			{
+				if (conn == null)
+					throw new ArgumentException("Unknown library: " + libraryName);
 				Execute(conn, sql);
+			}
 		}
 		#endregion
 
