@@ -1808,12 +1808,7 @@ namespace CCServerProxies.Content
 
 						//Not in cache. We fall through to getting the data from remote
 
-						//Get the state data now
-						getAttributes = CacheUtil.HasState(cacheStateOut, CacheUtil.State_WantAttribs);
-						getParams = CacheUtil.HasState(cacheStateOut, CacheUtil.State_WantParams);
-						getSubcats = CacheUtil.HasState(cacheStateOut, CacheUtil.State_WantSubcats);
-
-						//Retrieve from remote.
+						//Retrieve the whole request from remote.
 						rc = ProviderInterface(secCtxt).GetCategory(secCtxt, libName, domainName, categoryName, strLanguage, getParams, getSubcats, getAttributes);
 						if (rc == null)
 						{
@@ -1842,7 +1837,7 @@ namespace CCServerProxies.Content
 						library.Categories.BeginUpdate();
 						if (CacheManager.IsCategoryRevisionValid(new Guid(categoryName), library, updateTicket, out cat) == true)
 						{
-							cat.FromClient(strLanguage, rc, cacheStateOut);
+							cat.FromClient(strLanguage, rc, cacheState);
 						}
 						library.Categories.EndUpdate();
 

@@ -921,7 +921,8 @@ namespace CCServerProxies.Desktop
 			List<Category> result = new List<Category>();
 			using (Store store = new Store(libName))
 			{
-				foreach (CategoryRow row in store.Children(Guid.Empty, false))
+				// Every category at any depth, each parent before its subcategories.
+				foreach (CategoryRow row in store.Children(Guid.Empty, true))
 					if (row.Domain == strDomain)
 						result.Add(ToCategory(store, row, strLanguage, true, true, true));
 			}

@@ -32,7 +32,7 @@ namespace CCServerProxies.Desktop
 			"PRIMARY KEY(Family, Name, IdxName));";
 
 		private static string m_libraryFolder = null;
-		private static Dictionary<string, string> m_options = new Dictionary<string, string>();
+		private static Dictionary<string, string> m_options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 		/// <summary>
 		/// The folder of the library databases; by default a Libraries folder beside the cache
@@ -302,7 +302,7 @@ namespace CCServerProxies.Desktop
 			using (SqliteConnection conn = new SqliteConnection("Data Source=:memory:"))
 			{
 				conn.Open();
-				if ((long)Scalar(conn, "SELECT count(*) FROM pragma_pragma_list WHERE name = $0", key) == 0)
+				if ((long)Scalar(conn, "SELECT count(*) FROM pragma_pragma_list WHERE name = lower($0)", key) == 0)
 					return false;
 				// The value is checked on a scratch database before it is kept.
 				Execute(conn, "PRAGMA " + key + " = " + value);

@@ -69,6 +69,7 @@ namespace CCServerProxies.Tests
 		public void CategoryIsAddedAndReadInParts()
 		{
 			AddTree();
+			Assert.Equal("Fasteners", Get(m_root, false, false, false).DisplayName1);
 			Category full = Get(m_root, true, true, true);
 			Assert.Equal("Fasteners", full.DisplayName1);
 			Assert.Equal(m_icon, Convert.FromBase64String(full.Icon));
@@ -85,7 +86,7 @@ namespace CCServerProxies.Tests
 		}
 
 		[Fact]
-		public void CategoriesUnderParentAndRootsAreListed()
+		public void CategoriesUnderParentAreListedAtEveryDepth()
 		{
 			AddTree();
 			Guid child = Guid.NewGuid();
@@ -93,9 +94,10 @@ namespace CCServerProxies.Tests
 			Guid second = Guid.NewGuid();
 			ContentServiceMethods.AddCategories(Ctx, "Lib", Domain, new[] { TestEnvironment.NewCategory(second, "Nuts") });
 
-			Category[] roots = ContentServiceMethods.GetCategories(Ctx, "Lib", Domain, "en-us");
-			Assert.Equal(new[] { "Fasteners", "Nuts" }, Array.ConvertAll(roots, c => c.DisplayName1));
-			Assert.Equal("Hex", Assert.Single(Assert.Single(roots[0].Subcategories).Subcategories).DisplayName1);
+			Category[] all = ContentServiceMethods.GetCategories(Ctx, "Lib", Domain, "en-us");
+			Assert.Equal(new[] { "Fasteners", "Bolts", "Hex", "Nuts" }, Array.ConvertAll(all, c => c.DisplayName1));
+			Assert.Equal("Hex", Assert.Single(Assert.Single(all[0].Subcategories).Subcategories).DisplayName1);
+			Assert.Equal("Bolts", Get(m_sub, false, false, false).DisplayName1);
 			Assert.Equal(m_sub, ContentServiceMethods.GetParentCategory(Ctx, "Lib", child));
 		}
 
@@ -141,6 +143,8 @@ namespace CCServerProxies.Tests
 			Assert.Equal(-1, icons[0].Id);
 			Assert.Equal(m_root, icons[1].InternalName);
 			Assert.Equal(m_icon, icons[1].Icon);
+			Get(m_sub, false, false, false);
+			Assert.Equal(-1, ContentServiceMethods.FindCategoryIcons(Ctx, "Lib", new[] { m_sub, m_root })[0].Id);
 
 			string folder = Path.Combine(m_env.Folder, "icons");
 			Directory.CreateDirectory(folder);

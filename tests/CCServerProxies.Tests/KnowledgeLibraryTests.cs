@@ -93,7 +93,7 @@ namespace CCServerProxies.Tests
 			KnowledgeLibraryServiceMethods.VacuumDatabase(Ctx, "A");
 
 			Assert.False(KnowledgeLibraryServiceMethods.SetInternalOption(Ctx, "no_such_pragma", "1"));
-			Assert.True(KnowledgeLibraryServiceMethods.SetInternalOption(Ctx, "user_version", "7"));
+			Assert.True(KnowledgeLibraryServiceMethods.SetInternalOption(Ctx, "USER_VERSION", "7"));
 			try
 			{
 				using (Microsoft.Data.Sqlite.SqliteConnection conn = Desktop.KnowledgeLibraryProvider.OpenLibrary("A"))

@@ -184,7 +184,8 @@ namespace CCServerProxies.Cache.Objects
             if (!LoadIcon(out bIcon))
                 return (false);
             icon = new CCServerProxies.Content.CategoryIcon();
-            icon.Id = Id;
+            // An empty icon file stands for a category without an icon: Id -1, as the provider answers.
+            icon.Id = bIcon.Length == 0 ? -1 : Id;
             icon.InternalName = InternalName;
             icon.Icon = bIcon;
             return true;
