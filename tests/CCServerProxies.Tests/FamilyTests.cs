@@ -100,6 +100,8 @@ namespace CCServerProxies.Tests
 		{
 			Publish(m_family, "Bolt");
 			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", ""));
+			// The second answer comes from the cache and names the same aspects.
+			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", ""));
 
 			Guid revision = Guid.NewGuid();
 			ContentServiceMethods.AddFamilyAspect(Ctx, "Lib", m_family, revision, "FamilyStrings", "de-de", "xml", TestEnvironment.Utf8("<FamilyStrings DisplayName=\"Bolzen\"/>"));

@@ -54,8 +54,14 @@ namespace CCServerProxies.Tests
 		{
 			KnowledgeLibrary.KnowledgeLibrary a = m_env.CreateLibrary("A");
 			m_env.CreateLibrary("B");
+			m_env.CreateLibrary("../Kept");
 			Assert.NotNull(ContentServiceMethods.GetLibraryInfo(Ctx, "A"));
 			Assert.NotNull(ContentServiceMethods.GetLibraryInfo(Ctx, "B"));
+			Assert.NotNull(ContentServiceMethods.GetLibraryInfo(Ctx, "../Kept"));
+			// A name that climbs out of the host's cache folder deletes nothing outside it.
+			string outside = Path.Combine(m_env.Folder, "cache", "Kept", "keep.txt");
+			Directory.CreateDirectory(Path.GetDirectoryName(outside));
+			File.WriteAllText(outside, "");
 			Cache.Objects.Library cached;
 			Assert.True(CacheManager.GetLibraryFromCache(Ctx, "A", out cached));
 			// A caller looks the library up by id first; that ties the cached entry to the id.
@@ -63,6 +69,8 @@ namespace CCServerProxies.Tests
 
 			KnowledgeLibraryServiceMethods.DeleteLibraryById(Ctx, a.Id);
 			KnowledgeLibraryServiceMethods.DeleteLibraryByName(Ctx, "B");
+			KnowledgeLibraryServiceMethods.DeleteLibraryByName(Ctx, "../Kept");
+			Assert.True(File.Exists(outside));
 
 			Assert.False(CacheManager.GetLibraryFromCache(Ctx, "A", out cached));
 			Assert.False(CacheManager.GetLibraryFromCache(Ctx, "B", out cached));

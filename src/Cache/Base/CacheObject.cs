@@ -845,6 +845,13 @@ namespace CCServerProxies.Cache.Base
                     {
                         this.ReadProperty(reader, prop);
                     }
+                    else
+                    {
+                        // Skip() steps past the unknown element's end, so the Read() below is
+                        // not needed.
+                        reader.Skip();
+                        continue;
+                    }
                 }
                 else
                 {
@@ -905,8 +912,9 @@ namespace CCServerProxies.Cache.Base
 
         /// <summary>
         /// Skipped entirely while a batch is open. A file is opened only for a modified root that
-        /// has something to write. External children are written afterwards, even if this write
-        /// failed.
+        /// has something to write; a loaded root left with nothing to write has its old file
+        /// removed. A failed write leaves the object modified, so the next write tries again.
+        /// External children are written afterwards, even if this write failed.
         /// </summary>
         public void WriteXml(CacheXmlWriter writer)
         {
@@ -915,12 +923,18 @@ namespace CCServerProxies.Cache.Base
                 return;
             }
             CacheXmlWriter xmlWriter = writer;
+            bool failed = false;
             try
             {
                 bool needWrite = this.NeedWrite();
                 if (writer == null && needWrite && this.IsModified)
                 {
                     xmlWriter = this.GetXmlWriter();
+                }
+                else if (writer == null && this.IsModified && this.SerializationRoot == this && this.IsLoaded
+                    && File.Exists(this.GetSerializationFilePath()))
+                {
+                    File.Delete(this.GetSerializationFilePath());
                 }
 
                 if (xmlWriter != null && needWrite)
@@ -939,6 +953,12 @@ namespace CCServerProxies.Cache.Base
             }
             catch
             {
+                failed = true;
+                // A nested object's failure is the failure of the file it is written into.
+                if (writer != null)
+                {
+                    throw;
+                }
             }
             finally
             {
@@ -946,7 +966,7 @@ namespace CCServerProxies.Cache.Base
                 {
                     xmlWriter.Close();
                 }
-                this.IsModified = false;
+                this.IsModified = failed;
             }
 
             foreach (var externalProp in this.PropsInfo.ExternalProperties)

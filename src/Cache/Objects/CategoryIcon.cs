@@ -71,7 +71,7 @@ namespace CCServerProxies.Cache.Objects
             BinaryReader br = null;
             try
             {
-                fs = File.Open(GetIconFileName(), FileMode.Open);
+                fs = File.Open(GetIconFileName(), FileMode.Open, FileAccess.Read, FileShare.Read);
                 br = new BinaryReader(fs);
                 // The cast to int limits icons to files under 2 GB.
                 icon = br.ReadBytes((int)(fs.Length));
@@ -89,6 +89,7 @@ namespace CCServerProxies.Cache.Objects
         {
             FileStream fs = null;
             BinaryWriter bw = null;
+            bool saved = false;
             try
             {
                 // File.Create truncates any existing icon; a null value leaves an empty file
@@ -99,6 +100,7 @@ namespace CCServerProxies.Cache.Objects
                     bw = new BinaryWriter(fs);
                     bw.Write(value);
                 }
+                saved = true;
             }
             catch
             {
@@ -116,6 +118,7 @@ namespace CCServerProxies.Cache.Objects
 			                bw = new BinaryWriter(fs);
 			                bw.Write(value);
 		                }
+		                saved = true;
 	                }
 	                catch
 	                {
@@ -128,6 +131,9 @@ namespace CCServerProxies.Cache.Objects
                     bw.Close();
                 if (fs != null)
                     fs.Close();
+                // A write that failed after the file was created leaves no truncated icon to serve.
+                if (!saved && fs != null)
+                    File.Delete(GetIconFileName());
             }
         }
         #endregion Icon

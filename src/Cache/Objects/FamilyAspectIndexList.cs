@@ -32,8 +32,9 @@ namespace CCServerProxies.Cache.Objects {
             System.Collections.Generic.List<string> currentIndexNames = null;
             // The previous list is read before it is overwritten so the two can be compared.
             this.Map.TryGetValue(key, out currentIndexNames);
-            // A null list never replaces an existing entry, and it never adds a new one either.
-            if ((obj != null)) {
+            // A null list never replaces an existing entry, but a new name is added with it.
+            if (((obj != null) 
+                        || (this.Map.ContainsKey(key) == false))) {
                 this.Map[key] = obj;
                 // A derived index rebuilt from a cached parent is never marked modified, so it is
                 // not saved.

@@ -37,8 +37,8 @@ namespace CCServerProxies.Cache.Objects {
             if ((this.AspectFullMap.TryGetValue(aspect, out origFull) == false)) {
                 this.IsModified = true;
             }
-            else {
-                this.IsModified = (origFull != isFull);
+            else if ((origFull != isFull)) {
+                this.IsModified = true;
             }
             this.AspectFullMap[aspect] = isFull;
         }

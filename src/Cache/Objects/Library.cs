@@ -271,9 +271,14 @@ namespace CCServerProxies.Cache.Objects
             try
 			{
 				// Deleting is skipped without a serialization folder, so a relative key can never
-				// delete under the working directory.
+				// delete under the working directory, and for a key that is rooted or climbs out
+				// of that folder, so only the library's own folder is ever deleted.
 				if (!string.IsNullOrEmpty(SerializationFolder))
-	                Directory.Delete(Path.Combine(SerializationFolder, Key), true);
+				{
+					string folder = Path.GetFullPath(Path.Combine(SerializationFolder, Key));
+					if (folder.StartsWith(Path.GetFullPath(SerializationFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar))
+		                Directory.Delete(folder, true);
+				}
 			}
 			catch { }
         }

@@ -105,10 +105,9 @@ namespace CCServerProxies.Cache.Objects
 		{
 			try
 			{
-				// The file name is the key's hash cast to UInt32. Different keys can share a hash
-				// and so a file, and string.GetHashCode is not stable across process runs in .NET
-				// Core and later.
-				string file = string.Format("{0}.xml", ((UInt32)tocKey.GetHashCode()).ToString());
+				// The file name is a UInt32 taken from the key's SHA-256, which is the same in every
+				// process run. Different keys can share it and so a file.
+				string file = string.Format("{0}.xml", BitConverter.ToUInt32(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(tocKey)), 0).ToString());
 
 				if (string.IsNullOrEmpty(this.SerializationFolder))
 					return file;
@@ -142,7 +141,7 @@ namespace CCServerProxies.Cache.Objects
 					FileStream stream = null;
 					try
 					{
-						stream = File.Open(file, FileMode.Open);
+						stream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.Read);
 						byte[] data = new byte[stream.Length];
 						stream.ReadExactly(data);
 						UTF8Encoding encoding = new UTF8Encoding(true);

@@ -128,7 +128,7 @@ namespace CCServerProxies.Cache.Objects
 
 				try
 				{
-					fStream = File.Open(dataFileName, FileMode.Open);
+					fStream = File.Open(dataFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
 					byte[] imgData = new byte[fStream.Length];
 
 					fStream.ReadExactly(imgData);

@@ -140,8 +140,8 @@ namespace CCServerProxies.Cache.Utils
 
 		#region Static Functions
 		/// <summary>
-		/// Types not listed give null. An empty string is read as Guid.Empty or DateTime.MinValue,
-		/// and it has to match ToXMLString.
+		/// Types not listed give null. An empty string is read as Guid.Empty, DateTime.MinValue or
+		/// false, and it has to match ToXMLString.
 		/// </summary>
 		public static object FromXMLString(Type type, string str)
 		{
@@ -173,7 +173,10 @@ namespace CCServerProxies.Cache.Utils
 					obj = XmlConvert.ToInt64(str);
 					break;
 				case "Boolean":
-					obj = XmlConvert.ToBoolean(str);
+					if (string.IsNullOrEmpty(str))
+						obj = false;
+					else
+						obj = XmlConvert.ToBoolean(str);
 					break;
 				case "String":
 					obj = str;
