@@ -366,9 +366,9 @@ namespace CCServerProxies.Content
 
 				//Update cache
 				LibraryList libraryList;
-				// The list entry is created when it is missing. The test is on the caller's
-				// libInfo, but the entry is filled from the provider's reply rc.
-				if (libInfo != null && CacheManager.GetLibraryList(secCtxt, out libraryList) == true)
+				// The list entry is created when it is missing, and filled from the provider's
+				// reply rc when there is one.
+				if (rc != null && CacheManager.GetLibraryList(secCtxt, out libraryList) == true)
 				{
 					try
 					{
@@ -940,14 +940,16 @@ namespace CCServerProxies.Content
 				// The cache is refreshed only with a non-empty reply and only if the family
 				// revision still matches the ticket from before the fetch. When the cache was not
 				// read, the ticket is null and this validity check decides. The library is
-				// released only inside this branch.
-				if (rcAspect.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true && 
-						CacheManager.IsFamilyRevisionValid(idObject, library, updateTicket, out family) == true)
+				// released whether or not the check passes.
+				if (rcAspect.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 				{
 					try
 					{
-						family = library.Families.Find(Cache.Objects.Family.GetKeyFromClient(idObject));
-						family.FamilyAspects.AspectIndexList.FromClientAspectNames(rcAspect, true);
+						if (CacheManager.IsFamilyRevisionValid(idObject, library, updateTicket, out family) == true)
+						{
+							family = library.Families.Find(Cache.Objects.Family.GetKeyFromClient(idObject));
+							family.FamilyAspects.AspectIndexList.FromClientAspectNames(rcAspect, true);
+						}
 					}
 					finally
 					{
@@ -1000,12 +1002,14 @@ namespace CCServerProxies.Content
 
 				// Stores the fetched index names under this aspect only when the family revision
 				// still matches the earlier ticket. An empty reply is never cached.
-				if (rcAspect.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true &&
-						CacheManager.IsFamilyRevisionValid(idObject, library, updateTicket, out family) == true)
+				if (rcAspect.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 				{
 					try
 					{
-						family.FamilyAspects.AspectIndexList.FromClientAspectNameIndexes(strDataAspect, rcAspect);
+						if (CacheManager.IsFamilyRevisionValid(idObject, library, updateTicket, out family) == true)
+						{
+							family.FamilyAspects.AspectIndexList.FromClientAspectNameIndexes(strDataAspect, rcAspect);
+						}
 					}
 					finally
 					{
@@ -1109,6 +1113,10 @@ namespace CCServerProxies.Content
 						CacheManager.ReleaseLibrary(library);
 					}
 				}
+				else
+				{
+					dataError = false;
+				}
 
 				//If the data was not up to date, fetch it from remote now. We've already checked the revision cache.
 				try
@@ -1155,15 +1163,17 @@ namespace CCServerProxies.Content
 						}
 
 						//Update cache... if it had the revision stored still. No point updating cache if we can't retain it.
-						if (aspects.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true &&
-								CacheManager.IsFamilyRevisionValid(idObject, library, updateTicket, out family) == true)
+						if (aspects.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 						{
 							try
 							{
-								family.FamilyAspects.BeginUpdate();
-								family.FamilyAspects.FromClient(aspects, data, false);
-								family.FamilyAspects.AddAspectMap(aspectNames[0], true);
-								family.FamilyAspects.EndUpdate();
+								if (CacheManager.IsFamilyRevisionValid(idObject, library, updateTicket, out family) == true)
+								{
+									family.FamilyAspects.BeginUpdate();
+									family.FamilyAspects.FromClient(aspects, data, false);
+									family.FamilyAspects.AddAspectMap(aspectNames[0], true);
+									family.FamilyAspects.EndUpdate();
+								}
 							}
 							finally
 							{
@@ -1404,12 +1414,14 @@ namespace CCServerProxies.Content
 				}
 
 				//Update cache...
-				if (rc.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true && 
-						CacheManager.IsLibraryRevisionValid(updateTicket, library) == true)
+				if (rc.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 				{
 					try
 					{
-						library.Domains.FromClient(rc, true);
+						if (CacheManager.IsLibraryRevisionValid(updateTicket, library) == true)
+						{
+							library.Domains.FromClient(rc, true);
+						}
 					}
 					finally
 					{
@@ -1565,29 +1577,33 @@ namespace CCServerProxies.Content
 				{
 					//Update cache
 					library.Categories.CategoryIcons.BeginUpdate();
-
-					Cache.Objects.CategoryIcon[] cachedIcons;
-					if (CacheManager.IsCategoryIconRevisionsValid(categoriesToFetch.ToArray(), library, updateTicket, out cachedIcons) == true)
+					try
 					{
-						//If we need to fetch, and it's valid in cache, update. If it was present before we updated it then the next fetch would
-						//have been found in the previous code block for cache checking.
-						int srcIndex, dstIndex;
-						// srcIndex walks every remote result, while dstIndex moves forward only
-						// when a cached slot is written. The cached icons therefore line up with
-						// the remote results only while each earlier entry was either written or
-						// skipped as invalid.
-						for (srcIndex = 0, dstIndex = 0; srcIndex < rcFromRemote.Length; srcIndex++)
+						Cache.Objects.CategoryIcon[] cachedIcons;
+						if (CacheManager.IsCategoryIconRevisionsValid(categoriesToFetch.ToArray(), library, updateTicket, out cachedIcons) == true)
 						{
-							if (rcFromRemote[srcIndex].Id != -1 && cachedIcons[dstIndex].IsIconValid(rcFromRemote[srcIndex]) == false)
+							//If we need to fetch, and it's valid in cache, update. If it was present before we updated it then the next fetch would
+							//have been found in the previous code block for cache checking.
+							int srcIndex, dstIndex;
+							// srcIndex walks every remote result, while dstIndex moves forward with
+							// each one that has an icon, written or already valid, so the cached
+							// icons line up with the remote results.
+							for (srcIndex = 0, dstIndex = 0; srcIndex < rcFromRemote.Length; srcIndex++)
 							{
-								cachedIcons[dstIndex].FromClient(rcFromRemote[srcIndex]);
-								dstIndex++;
+								if (rcFromRemote[srcIndex].Id != -1)
+								{
+									if (cachedIcons[dstIndex].IsIconValid(rcFromRemote[srcIndex]) == false)
+										cachedIcons[dstIndex].FromClient(rcFromRemote[srcIndex]);
+									dstIndex++;
+								}
 							}
 						}
 					}
-
-					library.Categories.CategoryIcons.EndUpdate();
-					CacheManager.ReleaseLibrary(library);
+					finally
+					{
+						library.Categories.CategoryIcons.EndUpdate();
+						CacheManager.ReleaseLibrary(library);
+					}
 				}
 
 				//Pull in any remaining entries
@@ -1841,6 +1857,12 @@ namespace CCServerProxies.Content
 						}
 						library.Categories.EndUpdate();
 
+						// A category whose revision changed during the fetch is answered as fetched.
+						if (cat == null)
+						{
+							return rc;
+						}
+
 						//Verify that the object is valid before returning it. This can occur if we ask for a specific language that isn't present.
 						if (cat.ToClient(strLanguage, cacheState, out rc, out cacheStateOut))
 						{
@@ -2042,6 +2064,11 @@ namespace CCServerProxies.Content
 					{
 						CacheManager.ReleaseLibrary(library);
 					}
+				}
+				else
+				{
+					// A library taken whose revision changed during the fetch is let go unchanged.
+					CacheManager.ReleaseLibrary(library);
 				}
 
 				if (bTrace)
@@ -2494,14 +2521,16 @@ namespace CCServerProxies.Content
 				}
 
 				//Update cache... 
-				if (aspects.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true && 
-						CacheManager.IsFamilyRevisionValid(familyId, library, updateTicket, out family) == true)
+				if (aspects.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 				{
 					try
 					{
-						// An empty reply is not cached, so a family without aspects is asked for
-						// again next time.
-						family.FamilyAspects.FromClient(aspects, datas, true);
+						if (CacheManager.IsFamilyRevisionValid(familyId, library, updateTicket, out family) == true)
+						{
+							// An empty reply is not cached, so a family without aspects is asked for
+							// again next time.
+							family.FamilyAspects.FromClient(aspects, datas, true);
+						}
 					}
 					finally
 					{
@@ -2637,6 +2666,11 @@ namespace CCServerProxies.Content
 							CacheManager.ReleaseLibrary(library);
 						}
 					}
+					else
+					{
+						// A library taken whose revision changed during the fetch is let go unchanged.
+						CacheManager.ReleaseLibrary(library);
+					}
 					return rc;
 				}
 				catch
@@ -2705,6 +2739,10 @@ namespace CCServerProxies.Content
 						CacheManager.ReleaseLibrary(library);
 					}
 				}
+				else
+				{
+					monikersToGet.AddRange(monikers);
+				}
 
 				try
 				{
@@ -2712,8 +2750,7 @@ namespace CCServerProxies.Content
 					DateTime timeStart = DateTime.Now;
 					// If every moniker was found in the cache, the method returned above, so the
 					// list sent here is never empty when the cache was read. It holds all monikers
-					// only when the cache was unavailable, and in that case monikersToGet is empty
-					// too.
+					// when the cache was unavailable.
 					rFromRemote = ProviderInterface(secCtxt).GetFamilyAspectsByMonikers(secCtxt, libName, monikersToGet.ToArray(), aspectName, out dataFromRemote);
 					DateTime timeEnd = DateTime.Now;
 
@@ -2838,6 +2875,11 @@ namespace CCServerProxies.Content
 							CacheManager.ReleaseLibrary(library);
 						}
 					}
+					else
+					{
+						// A library taken whose revision changed during the fetch is let go unchanged.
+						CacheManager.ReleaseLibrary(library);
+					}
 
 					for (int i = 0; i < cIndexes.Count; i++)
 					{
@@ -2953,8 +2995,7 @@ namespace CCServerProxies.Content
 				if (rc != null && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 				{
 					// A fresh ticket is taken right before writing, so a library that went stale
-					// during the fetch is not updated. The library is released only inside this
-					// branch, so a null or invalid ticket leaves the reference held.
+					// during the fetch is not updated. The library is released either way.
 					updateTicket = CacheManager.CheckLibraryRevision(secCtxt, library);
 					if (updateTicket != null && CacheManager.IsLibraryRevisionValid(updateTicket, library) == true)
 					{
@@ -2970,6 +3011,10 @@ namespace CCServerProxies.Content
 						{
 							CacheManager.ReleaseLibrary(library);
 						}
+					}
+					else
+					{
+						CacheManager.ReleaseLibrary(library);
 					}
 				}
 
@@ -3072,11 +3117,13 @@ namespace CCServerProxies.Content
 				if (libInfo == null)
 				{
 					// The provider is asked directly here, skipping the cache lookup in
-					// GetLibraryInfo. A null reply fails on ReadOnly before the null check below
-					// is reached.
+					// GetLibraryInfo. A null reply is left to the null check below.
 					libInfo = ProviderInterface(secCtxt).GetLibraryInfo(secCtxt, libName);
-					bReadOnly = libInfo.ReadOnly;
-					strRevisionId = libInfo.RevisionId.ToString();
+					if (libInfo != null)
+					{
+						bReadOnly = libInfo.ReadOnly;
+						strRevisionId = libInfo.RevisionId.ToString();
+					}
 				}
 
 				if (libInfo == null)
@@ -3666,9 +3713,10 @@ namespace CCServerProxies.Content
 						{
 							try
 							{
-								if (iconResult[srcIndex].Id != -1 && cachedIcons[dstIndex].IsIconValid(iconResult[srcIndex]) == false)
+								if (iconResult[srcIndex].Id != -1)
 								{
-									cachedIcons[dstIndex].FromClient(iconResult[srcIndex]);
+									if (cachedIcons[dstIndex].IsIconValid(iconResult[srcIndex]) == false)
+										cachedIcons[dstIndex].FromClient(iconResult[srcIndex]);
 									dstIndex++;
 								}
 							}
@@ -3841,7 +3889,11 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc1, false);
 					}
 				}
-				catch { }
+				catch
+				{
+					// A failed call caches nothing, so the next call asks again.
+					return null;
+				}
 
 				//Update cache if the revision is still valid.
 				if (CacheManager.GetLibrary(secCtx, libraryName, out library) == true)

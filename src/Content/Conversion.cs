@@ -140,9 +140,9 @@ namespace CCServerProxies.Content
 				if (tocRootDataTypes.InternalName.ToString() == "23b78d0f-2648-40c6-8793-ca6db495c9e8")
 				{
 					TOCCategory tocDataTypes;
-					// SubCategories must be non-null here; an empty array simply finds nothing.
-					// Only the first sub-category matching each id is read, because of the break.
-					int cats = tocRootDataTypes.SubCategories.Length;
+					// A null or empty SubCategories finds nothing. Only the first sub-category
+					// matching each id is read, because of the break.
+					int cats = tocRootDataTypes.SubCategories == null ? 0 : tocRootDataTypes.SubCategories.Length;
 					for (ipdx = 0; ipdx < cats; ipdx++)
 					{
 						tocDataTypes = tocRootDataTypes.SubCategories[ipdx];
@@ -378,12 +378,11 @@ namespace CCServerProxies.Content
 				nodeCategory.SetAttribute("Mnemonic", cat.Mnemonic);
 				if (cat.HiddenSpecified)
 					nodeCategory.SetAttribute("Hidden", cat.Hidden? "true" : "false");
-				// An empty or null VersionTime is replaced by the local time in the "u" sortable
-				// format ("yyyy-MM-dd HH:mm:ssZ"). The value is not converted to UTC first,
-				// although it ends in Z.
+				// An empty or null VersionTime is replaced by the current UTC time in the "u"
+				// sortable format ("yyyy-MM-dd HH:mm:ssZ").
 				if ((cat.VersionTime == null) || (cat.VersionTime == ""))
 				{
-					nodeCategory.SetAttribute("VersionTime", DateTime.Now.ToString("u"));
+					nodeCategory.SetAttribute("VersionTime", DateTime.UtcNow.ToString("u"));
 				}
 				else
 				{

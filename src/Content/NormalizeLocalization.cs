@@ -133,16 +133,16 @@ namespace CCServerProxies.Content
 				Hashtable tbl = new Hashtable();
 				foreach (Value val in vals)
 				{
-					// Add throws on duplicate languages once they are lowercased, for example
-					// "EN-US" together with "en-us".
-					tbl.Add(val.lang.ToLowerInvariant(), val.Value1);
+					// Languages that are the same once lowercased, for example "EN-US" together
+					// with "en-us", keep the last value given.
+					tbl[val.lang.ToLowerInvariant()] = val.Value1;
 				}
 
 				NormalizeLanguageSet(ref tbl);
 
-				// If the table holds more than twenty keys because of extra languages, the next
-				// loop runs past the end of the array.
-				vals = new Value[LANGUAGES_COUNT];
+				// The table holds more than twenty keys when extra languages were given, and all
+				// of them are kept.
+				vals = new Value[tbl.Count];
 				int i = 0;
 				// The output follows hashtable order, not the order of the languages list.
 				foreach (DictionaryEntry kvp in tbl)

@@ -44,6 +44,15 @@ namespace CCServerProxies.Tests
 			foreach (Value value in cat.DisplayName)
 				Assert.Equal("Bolts", value.Value1);
 			Assert.Contains(cat.DisplayName, v => v.lang == "de-de");
+
+			// A language outside the list is kept beside the twenty.
+			cat = TestEnvironment.NewCategory(Guid.NewGuid(), "Bolts");
+			cat.DisplayName = new Value[] { cat.DisplayName[0], new Value() };
+			cat.DisplayName[1].lang = "eo";
+			cat.DisplayName[1].Value1 = "Boltoj";
+			NormalizeLocalization.NormalizeCategoryLocalization(ref cat);
+			Assert.Equal(NormalizeLocalization.LANGUAGES_COUNT + 1, cat.DisplayName.Length);
+			Assert.Contains(cat.DisplayName, v => v.lang == "eo" && v.Value1 == "Boltoj");
 		}
 	}
 }

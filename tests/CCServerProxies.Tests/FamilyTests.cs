@@ -149,6 +149,15 @@ namespace CCServerProxies.Tests
 			Assert.Contains("Anchor", Strings(m_family));
 			Assert.True(ContentServiceMethods.GetAllFamStringsInOneCall(Ctx, "Lib", m_family, out langs, out xmls));
 			Assert.Contains("Anchor", xmls[0]);
+
+			// A library that the cache cannot take in (its info is gone) is read from the provider.
+			using (var conn = Desktop.KnowledgeLibraryProvider.OpenLibrary("Lib"))
+				Desktop.KnowledgeLibraryProvider.Execute(conn, "DELETE FROM Info");
+			SecurityContext uncached = new SecurityContext(SecurityContext.AccessOptionEnum.None, "uncached-" + Guid.NewGuid().ToString("N"));
+			Assert.True(ContentServiceMethods.GetAllFamStringsInOneCall(uncached, "Lib", m_family, out langs, out xmls));
+			Assert.Contains("Anchor", xmls[0]);
+			Assert.Equal("FamilyStrings", ContentServiceMethods.GetFamilyAspectsByMonikers(uncached, "Lib", new[] { second }, "FamilyStrings", out datas)[0].AspectName);
+			Assert.Contains("Nut", Encoding.UTF8.GetString(datas[0]));
 		}
 
 		[Fact]
