@@ -1163,7 +1163,8 @@ namespace CCServerProxies.Content
 						}
 
 						//Update cache... if it had the revision stored still. No point updating cache if we can't retain it.
-						if (aspects.Length != 0 && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
+						// Without a ticket (the cache had no library) nothing is stored.
+						if (aspects.Length != 0 && updateTicket != null && CacheManager.GetLibrary(secCtxt, libName, out library) == true)
 						{
 							try
 							{
@@ -2835,7 +2836,8 @@ namespace CCServerProxies.Content
 					}
 
 					Cache.Objects.Family[] familiesToUpdate;
-					if (CacheManager.GetLibrary(secCtxt, libName, out library) == true && CacheManager.IsFamilyRevisionsValid(monikersFinal.ToArray(), library, updateTicket, out familiesToUpdate) == true)
+					// Without a ticket (the cache had no library) nothing is stored.
+					if (updateTicket != null && CacheManager.GetLibrary(secCtxt, libName, out library) == true && CacheManager.IsFamilyRevisionsValid(monikersFinal.ToArray(), library, updateTicket, out familiesToUpdate) == true)
 					{
 						try
 						{
