@@ -85,7 +85,7 @@ namespace CCServerProxies.Cache
 
 			// The map lock is released before the list lock is taken, so a list may be dropped
 			// from the map while a caller still holds it.
-			if (!Monitor.TryEnter(libList, -1))
+			if (!Monitor.TryEnter(libList, CacheUtil.LOCKTIMEOUT))
 				return false;
 
 			return true;
@@ -147,7 +147,7 @@ namespace CCServerProxies.Cache
 				lib = libList.Find(Library.GetKeyFromClient(libName));
 
 				// If the library wasn't cached or we want fresh data, then query the server for the library
-				if (lib == null || !lib.HasState(2))
+				if (lib == null || !lib.HasState(Library.STAT_NONTOCLIB))
 				{
 					LibraryInfo libInfo = ContentServiceMethods.ProviderInterface(secCtx).GetLibraryInfo(secCtx, libName);
 
@@ -177,7 +177,7 @@ namespace CCServerProxies.Cache
 			if (lib != null)
 			{
 				// if the state is not valid or if we can't acquire the lock, then set lib to null
-				if (!lib.HasState(2) || !Monitor.TryEnter(lib, CacheUtil.LOCKTIMEOUT))
+				if (!lib.HasState(Library.STAT_NONTOCLIB) || !Monitor.TryEnter(lib, CacheUtil.LOCKTIMEOUT))
 				{
 					libList.Remove(lib.Key);
 					lib = null;

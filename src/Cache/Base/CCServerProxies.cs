@@ -47,18 +47,18 @@ namespace CCServerProxies.Cache.Base
         [CacheXmlIgnore]
         public bool IsFullyCached
         {
-            // Fully cached means every bit of 0xFF is set; STAT_PARTIAL alone (0x01) is not
+            // Fully cached means every bit of STAT_ALL is set; STAT_PARTIAL alone (0x01) is not
             // enough.
-            get { return this.HasState(0xFF); }
+            get { return this.HasState(STAT_ALL); }
         }
 
         // Add this to the list's state
         protected void AddListState(bool isFully)
         {
-            // A full load sets all 0xFF bits, which include STAT_PARTIAL; a partial load only adds
+            // A full load sets all STAT_ALL bits, which include STAT_PARTIAL; a partial load only adds
             // 0x01 and never clears bits already set.
             if (isFully)
-                this.AddState(0xFF);
+                this.AddState(STAT_ALL);
             else
                 this.AddState(STAT_PARTIAL);
         }

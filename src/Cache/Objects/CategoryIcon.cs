@@ -182,9 +182,9 @@ namespace CCServerProxies.Cache.Objects
             // indicate interest
             this.OnVisit();
             icon = null;
-            // 0xFF covers every state bit, so an icon only counts as loaded after FromClient has
+            // STAT_ALL covers every state bit, so an icon only counts as loaded after FromClient has
             // set all of them.
-            if (!HasState(0xFF) || IsRefreshRequired)
+            if (!HasState(STAT_ALL) || IsRefreshRequired)
                 return false;
             byte[] bIcon;
             if (!LoadIcon(out bIcon))
@@ -209,7 +209,7 @@ namespace CCServerProxies.Cache.Objects
                 Id = icon.Id;
                 InternalName = icon.InternalName; 
             }
-            SetState(0xFF);
+            SetState(STAT_ALL);
             IsRefreshRequired = false;
             EndUpdate();
         }
@@ -219,7 +219,7 @@ namespace CCServerProxies.Cache.Objects
             this.OnVisit();
             // The icon argument is not consulted; validity depends only on the state and the file
             // on disk.
-            return (HasState(0xFF) && !IsRefreshRequired && File.Exists(GetIconFileName()));
+            return (HasState(STAT_ALL) && !IsRefreshRequired && File.Exists(GetIconFileName()));
         }
         #endregion // ISimpleObjectConversion Members
     }

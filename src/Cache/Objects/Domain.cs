@@ -125,9 +125,9 @@ namespace CCServerProxies.Cache.Objects
         {
             OnVisit();
             domain = null;
-            // 255 sets all bits; FromClient always sets it, so the check fails only before the
+            // STAT_ALL sets all bits; FromClient always sets it, so the check fails only before the
             // first load.
-            if (!HasState(255) ||
+            if (!HasState(STAT_ALL) ||
                  IsRefreshRequired
                )
             {
@@ -152,7 +152,7 @@ namespace CCServerProxies.Cache.Objects
             Version = domain.Version;
             IsRefreshRequired = false;
             // Domains have no partial loads, so every bit is marked present at once.
-            SetState(255);
+            SetState(STAT_ALL);
             EndUpdate();
         }
         #endregion

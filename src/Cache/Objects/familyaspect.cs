@@ -268,7 +268,7 @@ namespace CCServerProxies.Cache.Objects
 			obj = null;
 
 			// if the aspect is not in valid state or refresh is required, then return false
-			if (!HasState(255) || IsRefreshRequired)
+			if (!HasState(STAT_ALL) || IsRefreshRequired)
 				return false;
 
 			obj = new FileAspect();
@@ -289,7 +289,7 @@ namespace CCServerProxies.Cache.Objects
 			OnVisit();
 
 			obj = null;
-			if (!HasState(255) || IsRefreshRequired)
+			if (!HasState(STAT_ALL) || IsRefreshRequired)
 				return false;
 
 			obj = Data;
@@ -310,7 +310,7 @@ namespace CCServerProxies.Cache.Objects
 			Format = aspect.Format;
             Index = aspect.Index;
 			IsRefreshRequired = false;
-			SetState(255);
+			SetState(STAT_ALL);
 
 			EndUpdate();
 		} // FromClient() FileAspect
@@ -325,7 +325,7 @@ namespace CCServerProxies.Cache.Objects
 			// becomes valid, and ToClient then returns false when it cannot read the file.
 			Data = data;
 			IsRefreshRequired = false;
-			SetState(255);
+			SetState(STAT_ALL);
 
 			EndUpdate();
 		}
