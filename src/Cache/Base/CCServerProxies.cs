@@ -18,9 +18,9 @@ namespace CCServerProxies.Cache.Base
         protected const byte STAT_PARTIAL = 0x01; // Is partially cached
 
         /// <summary>
-        /// Delegates to the keyed constructor with a null key; the cast picks the string overload.
+        /// Delegates to the keyed constructor with a null key.
         /// </summary>
-        public SimpleListCacheObject() : this((string)null)
+        public SimpleListCacheObject() : this(null)
         {
         }
 
@@ -238,7 +238,7 @@ namespace CCServerProxies.Cache.Base
             reader.Read();
         }
 
-        // Hanlde attributes
+        // Handle attributes
         protected virtual void WriteItem(CacheXmlWriter writer, TKey key, TValue obj)
         {
             writer.WriteAttributeString("Key", CacheUtil.ToXMLString(key));
@@ -422,7 +422,7 @@ namespace CCServerProxies.Cache.Base
 
         protected delegate string GetKeyFromClient<TClientObj>(TClientObj clientObj);
 
-        public CacheObjectList() : this((string)null)
+        public CacheObjectList() : this(null)
         {
         }
 
@@ -566,7 +566,7 @@ namespace CCServerProxies.Cache.Base
             }
         }
 
-        // Hanlde attributes
+        // Handle attributes
         protected override void WriteItem(CacheXmlWriter writer, string key, TCacheObj obj)
         {
             writer.WriteAttributeString("Key", key);
@@ -575,60 +575,58 @@ namespace CCServerProxies.Cache.Base
         }
 
         // Conversion
-        private bool InternalToClientSimple<TCacheObj1, TClientObj>(ConvertContext context, string key, TCacheObj cacheObj, out TClientObj clientObj)
-            where TCacheObj1 : TCacheObj, ISimpleObjectConversion<TClientObj>
+        private bool InternalToClientSimple<TConvertibleObj, TClientObj>(ConvertContext context, string key, TCacheObj cacheObj, out TClientObj clientObj)
+            where TConvertibleObj : TCacheObj, ISimpleObjectConversion<TClientObj>
         {
-            // The double cast through object lets a TCacheObj be converted to the derived
-            // TCacheObj1.
-            return ((TCacheObj1)((object)cacheObj)).ToClient(out clientObj);
+            return ((TConvertibleObj)cacheObj).ToClient(out clientObj);
         }
 
-        protected bool ToClient<TCacheObj1, TClientObj>(out TClientObj[] clientObjs, bool isFully)
-            where TCacheObj1 : TCacheObj, ISimpleObjectConversion<TClientObj>
+        protected bool ToClient<TConvertibleObj, TClientObj>(out TClientObj[] clientObjs, bool isFully)
+            where TConvertibleObj : TCacheObj, ISimpleObjectConversion<TClientObj>
         {
-            return base.ToClient<TClientObj>(null, isFully, InternalToClientSimple<TCacheObj1, TClientObj>, out clientObjs);
+            return base.ToClient<TClientObj>(null, isFully, InternalToClientSimple<TConvertibleObj, TClientObj>, out clientObjs);
         }
 
-        private void InternalFromClientSimple<TCacheObj1, TClientObj>(ConvertContext context, string key, TClientObj clientObj)
-            where TCacheObj1 : TCacheObj, ISimpleObjectConversion<TClientObj>
+        private void InternalFromClientSimple<TConvertibleObj, TClientObj>(ConvertContext context, string key, TClientObj clientObj)
+            where TConvertibleObj : TCacheObj, ISimpleObjectConversion<TClientObj>
         {
-            ((TCacheObj1)((object)this.GetObject(key))).FromClient(clientObj);
+            ((TConvertibleObj)this.GetObject(key)).FromClient(clientObj);
         }
 
-        protected void FromClient<TCacheObj1, TClientObj>(TClientObj[] clientObjs, DelegateGetKeyFromClient<TClientObj> dgGetKey, bool isFully)
-            where TCacheObj1 : TCacheObj, ISimpleObjectConversion<TClientObj>
+        protected void FromClient<TConvertibleObj, TClientObj>(TClientObj[] clientObjs, DelegateGetKeyFromClient<TClientObj> dgGetKey, bool isFully)
+            where TConvertibleObj : TCacheObj, ISimpleObjectConversion<TClientObj>
         {
-            base.FromClient<TClientObj>(null, clientObjs, isFully, InternalFromClientSimple<TCacheObj1, TClientObj>, dgGetKey);
+            base.FromClient<TClientObj>(null, clientObjs, isFully, InternalFromClientSimple<TConvertibleObj, TClientObj>, dgGetKey);
         }
 
 
         /// <summary>
         /// Requires a LanguageConvertContext; any other context throws InvalidCastException.
         /// </summary>
-        private bool InternalToClientMultiLang<TCacheObj1, TClientObj>(ConvertContext context, string key, TCacheObj cacheObj, out TClientObj clientObj)
-            where TCacheObj1 : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
+        private bool InternalToClientMultiLang<TConvertibleObj, TClientObj>(ConvertContext context, string key, TCacheObj cacheObj, out TClientObj clientObj)
+            where TConvertibleObj : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
         {
             LanguageConvertContext cont = (LanguageConvertContext)context;
-            return ((TCacheObj1)((object)cacheObj)).ToClient(cont.m_lang, out clientObj);
+            return ((TConvertibleObj)cacheObj).ToClient(cont.m_lang, out clientObj);
         }
 
-        protected bool ToClient<TCacheObj1, TClientObj>(string lang, out TClientObj[] clientObjs, bool isFully)
-            where TCacheObj1 : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
+        protected bool ToClient<TConvertibleObj, TClientObj>(string lang, out TClientObj[] clientObjs, bool isFully)
+            where TConvertibleObj : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
         {
-            return base.ToClient<TClientObj>(new LanguageConvertContext(lang), isFully, InternalToClientMultiLang<TCacheObj1, TClientObj>, out clientObjs);
+            return base.ToClient<TClientObj>(new LanguageConvertContext(lang), isFully, InternalToClientMultiLang<TConvertibleObj, TClientObj>, out clientObjs);
         }
 
-        private void InternalFromClientMultiLang<TCacheObj1, TClientObj>(ConvertContext context, string key, TClientObj clientObj)
-            where TCacheObj1 : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
+        private void InternalFromClientMultiLang<TConvertibleObj, TClientObj>(ConvertContext context, string key, TClientObj clientObj)
+            where TConvertibleObj : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
         {
             LanguageConvertContext cont = (LanguageConvertContext)context;
-            ((TCacheObj1)((object)this.GetObject(key))).FromClient(cont.m_lang, clientObj);
+            ((TConvertibleObj)this.GetObject(key)).FromClient(cont.m_lang, clientObj);
         }
 
-        protected void FromClient<TCacheObj1, TClientObj>(string lang, TClientObj[] clientObjs, DelegateGetKeyFromClient<TClientObj> dgGetKey, bool isFully)
-            where TCacheObj1 : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
+        protected void FromClient<TConvertibleObj, TClientObj>(string lang, TClientObj[] clientObjs, DelegateGetKeyFromClient<TClientObj> dgGetKey, bool isFully)
+            where TConvertibleObj : TCacheObj, IMultiLanguageObjectConversion<TClientObj>
         {
-            base.FromClient<TClientObj>(new LanguageConvertContext(lang), clientObjs, isFully, InternalFromClientMultiLang<TCacheObj1, TClientObj>, dgGetKey);
+            base.FromClient<TClientObj>(new LanguageConvertContext(lang), clientObjs, isFully, InternalFromClientMultiLang<TConvertibleObj, TClientObj>, dgGetKey);
         }
 
 
@@ -636,34 +634,34 @@ namespace CCServerProxies.Cache.Base
         /// The missing-state output is discarded; only success decides whether the item is
         /// returned.
         /// </summary>
-        private bool InternalToClientPartial<TCacheObj1, TClientObj>(ConvertContext context, string key, TCacheObj cacheObj, out TClientObj clientObj)
-            where TCacheObj1 : TCacheObj, IPartialObjectConversion<TClientObj>
+        private bool InternalToClientPartial<TConvertibleObj, TClientObj>(ConvertContext context, string key, TCacheObj cacheObj, out TClientObj clientObj)
+            where TConvertibleObj : TCacheObj, IPartialObjectConversion<TClientObj>
         {
             PartialConvertContext cont = (PartialConvertContext)context;
             byte dummy;
-            return ((TCacheObj1)((object)cacheObj)).ToClient(cont.m_lang, cont.m_requestState, out clientObj, out dummy);
+            return ((TConvertibleObj)cacheObj).ToClient(cont.m_lang, cont.m_requestState, out clientObj, out dummy);
         }
 
-        protected bool ToClient<TCacheObj1, TClientObj>(string lang, byte requestState, out TClientObj[] clientObjs, bool isFully)
-            where TCacheObj1 : TCacheObj, IPartialObjectConversion<TClientObj>
+        protected bool ToClient<TConvertibleObj, TClientObj>(string lang, byte requestState, out TClientObj[] clientObjs, bool isFully)
+            where TConvertibleObj : TCacheObj, IPartialObjectConversion<TClientObj>
         {
-            return base.ToClient<TClientObj>(new PartialConvertContext(lang, requestState), isFully, InternalToClientPartial<TCacheObj1, TClientObj>, out clientObjs);
+            return base.ToClient<TClientObj>(new PartialConvertContext(lang, requestState), isFully, InternalToClientPartial<TConvertibleObj, TClientObj>, out clientObjs);
         }
 
-        private void InternalFromClientPartial<TCacheObj1, TClientObj>(ConvertContext context, string key, TClientObj clientObj)
-            where TCacheObj1 : TCacheObj, IPartialObjectConversion<TClientObj>
+        private void InternalFromClientPartial<TConvertibleObj, TClientObj>(ConvertContext context, string key, TClientObj clientObj)
+            where TConvertibleObj : TCacheObj, IPartialObjectConversion<TClientObj>
         {
             PartialConvertContext cont = (PartialConvertContext)context;
-            ((TCacheObj1)((object)this.GetObject(key))).FromClient(cont.m_lang, clientObj, cont.m_requestState);
+            ((TConvertibleObj)this.GetObject(key)).FromClient(cont.m_lang, clientObj, cont.m_requestState);
         }
 
         /// <summary>
         /// objState tells each item which detail level the client data holds.
         /// </summary>
-        protected void FromClient<TCacheObj1, TClientObj>(string lang, TClientObj[] clientObjs, byte objState, DelegateGetKeyFromClient<TClientObj> dgGetKey, bool isFully)
-            where TCacheObj1 : TCacheObj, IPartialObjectConversion<TClientObj>
+        protected void FromClient<TConvertibleObj, TClientObj>(string lang, TClientObj[] clientObjs, byte objState, DelegateGetKeyFromClient<TClientObj> dgGetKey, bool isFully)
+            where TConvertibleObj : TCacheObj, IPartialObjectConversion<TClientObj>
         {
-            base.FromClient<TClientObj>(new PartialConvertContext(lang, objState), clientObjs, isFully, InternalFromClientPartial<TCacheObj1, TClientObj>, dgGetKey);
+            base.FromClient<TClientObj>(new PartialConvertContext(lang, objState), clientObjs, isFully, InternalFromClientPartial<TConvertibleObj, TClientObj>, dgGetKey);
         }
     }
 }
