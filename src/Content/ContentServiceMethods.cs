@@ -166,11 +166,11 @@ namespace CCServerProxies.Content
 				}
 
 				//Get id from remote server
-				DateTime timeStart11 = DateTime.Now;
+				DateTime timeStart = DateTime.Now;
 				// The remote result is not cached, because no library entry is created from just
 				// an ID.
-				Guid result1 = ProviderInterface(secCtxt).GetLibraryId(secCtxt, libName);
-				DateTime timeEnd11 = DateTime.Now;
+				Guid result = ProviderInterface(secCtxt).GetLibraryId(secCtxt, libName);
+				DateTime timeEnd = DateTime.Now;
 
 				//Not going to worry about updating cache because we don't have the name (this is a very small cost)
 
@@ -181,25 +181,25 @@ namespace CCServerProxies.Content
 					//Dump input XML
 					{
 						//Dump XML
-						XmlElement mainNode1 = null;
-						XmlDocument xmlDoc1 = GetXmlDoc("GetLibraryId", out mainNode1, true);
-						SerializeParam(mainNode1, "libName", libName);
-						DumpXML(xmlDoc1, true);
+						XmlElement mainNode = null;
+						XmlDocument xmlDoc = GetXmlDoc("GetLibraryId", out mainNode, true);
+						SerializeParam(mainNode, "libName", libName);
+						DumpXML(xmlDoc, true);
 					}
 
 					//Dump return values XML
 					{
-						XmlElement mainNode1 = null;
-						XmlDocument xmlDoc1 = GetXmlDoc("GetLibraryId", out mainNode1, false);
+						XmlElement mainNode = null;
+						XmlDocument xmlDoc = GetXmlDoc("GetLibraryId", out mainNode, false);
 
-						TimeSpan total1 = timeEnd11.TimeOfDay.Subtract(timeStart11.TimeOfDay);
-						SerializeParam(mainNode1, "Time", total1.TotalMilliseconds.ToString());
-						SerializeParam(mainNode1, "LibraryId", result1.ToString());
-						DumpXML(xmlDoc1, false);
+						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
+						SerializeParam(mainNode, "Time", total.TotalMilliseconds.ToString());
+						SerializeParam(mainNode, "LibraryId", result.ToString());
+						DumpXML(xmlDoc, false);
 					}
 				}
 
-				return result1;
+				return result;
 			}
 		}
 
@@ -297,11 +297,11 @@ namespace CCServerProxies.Content
 
 						//Dump return values XML
 						{
-							XmlElement mainNode1 = null;
-							XmlDocument xmlDoc1 = GetXmlDoc("GetLibraryInfo", out mainNode1, false);
+							XmlElement mainNode = null;
+							XmlDocument xmlDoc = GetXmlDoc("GetLibraryInfo", out mainNode, false);
 
 							TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
-							SerializeParam(mainNode1, "Time", total.TotalMilliseconds.ToString());
+							SerializeParam(mainNode, "Time", total.TotalMilliseconds.ToString());
 
 							XmlSerializer serializer = new XmlSerializer(typeof(LibraryInfo));
 							StringWriter stringWriter = new StringWriter();
@@ -314,8 +314,8 @@ namespace CCServerProxies.Content
 							XmlDocument returnDoc = new XmlDocument();
 							returnDoc.LoadXml(stringWriter.ToString());
 
-							SerializeComplexParam(mainNode1, returnDoc);
-							DumpXML(xmlDoc1, false);
+							SerializeComplexParam(mainNode, returnDoc);
+							DumpXML(xmlDoc, false);
 						}
 					}
 
@@ -467,7 +467,7 @@ namespace CCServerProxies.Content
 				{
 					// These Log objects are disposed by hand, not in a using block, so if the
 					// provider throws they are never disposed.
-					Log log1 = new Log("server::UpdateFamily", "");
+					Log updateLog = new Log("server::UpdateFamily", "");
 					if (bTrace)
 					{
 						DateTime start = DateTime.Now;
@@ -506,11 +506,11 @@ namespace CCServerProxies.Content
 						//Main
 						iface.UpdateFamily(secCtxt, libName, strLanguage, moniker, revisionId, aspects, aspectBlobs);
 					}
-					log1.Dispose();
+					updateLog.Dispose();
 				}
 				else
 				{
-					Log log2 = new Log("server::AddFamily", "");
+					Log addLog = new Log("server::AddFamily", "");
 					if (bTrace)
 					{
 						DateTime start = DateTime.Now;
@@ -552,7 +552,7 @@ namespace CCServerProxies.Content
 						//Main
 						iface.AddFamily(secCtxt, libName, strLanguage, moniker, srcLibId, srcFamId, srcRevId, srcActive, aspects, aspectBlobs);
 					}
-					log2.Dispose();
+					addLog.Dispose();
 				}
 
 				//Invalidate cache.
@@ -760,7 +760,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return values XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetObjectVersion", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -773,9 +772,8 @@ namespace CCServerProxies.Content
 					return rc;
 
 				}
-				catch (Exception x)
+				catch (Exception)
 				{
-					x = null;
 					return Guid.Empty;
 				}
 			}
@@ -864,9 +862,8 @@ namespace CCServerProxies.Content
 				}
 				stringData = xDoc.OuterXml;
 			}
-			catch (Exception x)
+			catch (Exception)
 			{
-				x = null;
 			}
 			finally
 			{
@@ -891,10 +888,9 @@ namespace CCServerProxies.Content
 					GetFamilyAspect(secCtxt, libName, idObject, strAspect, strIndex, out data);
 					result = ConvertByteArrayToString(data);
 				}
-				catch (Exception x)
+				catch (Exception)
 				{
 					log.WriteException();
-					x = null;
 				}
 				return result;
 			}
@@ -1030,7 +1026,6 @@ namespace CCServerProxies.Content
 					SerializeParam(mainNode, "strDataAspect", strDataAspect);
 					DumpXML(xmlDoc, true);
 
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetFamilyAspectIndexNamesByMoniker", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -1138,7 +1133,6 @@ namespace CCServerProxies.Content
 							DumpXML(xmlDoc, true);
 
 							//Dump return values XML
-							mainNode = null;
 							XmlDocument xmlDoc1 = GetXmlDoc("GetFamilyAspects", out mainNode, false);
 
 							TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -1201,10 +1195,9 @@ namespace CCServerProxies.Content
 					}
 					return true; // Affects AddIn
 				}
-				catch (Exception x)
+				catch (Exception)
 				{
 					log.WriteException();
-					x = null;
 					return false; // Affects AddIn
 				}
 			}
@@ -1287,7 +1280,6 @@ namespace CCServerProxies.Content
 				DumpXML(xmlDoc, true);
 
 				//Dump return values XML
-				mainNode = null;
 				XmlDocument xmlDoc1 = GetXmlDoc("Search", out mainNode, false);
 
 				TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -1295,12 +1287,10 @@ namespace CCServerProxies.Content
 
 				XmlSerializer serializer1 = new System.Xml.Serialization.XmlSerializer(typeof(XmlNode));
 				stringWriter = new StringWriter();
-				writer = null;
 				writer = XmlWriter.Create(stringWriter, settings);
 				serializer1.Serialize(writer, rc);
 				writer.Close();
 				stringWriter.Close();
-				returnXMLSearch = null;
 				returnXMLSearch = new XmlDocument();
 				returnXMLSearch.LoadXml(stringWriter.ToString());
 				SerializeComplexParam(mainNode, returnXMLSearch);
@@ -1348,7 +1338,6 @@ namespace CCServerProxies.Content
 				DumpXML(xmlDoc, true);
 
 				//Dump return values XML
-				mainNode = null;
 				XmlDocument xmlDoc1 = GetXmlDoc("Search", out mainNode, false);
 
 				TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -1356,12 +1345,10 @@ namespace CCServerProxies.Content
 
 				XmlSerializer serializer1 = new System.Xml.Serialization.XmlSerializer(typeof(XmlNode));
 				stringWriter = new StringWriter();
-				writer = null;
 				writer = XmlWriter.Create(stringWriter, settings);
 				serializer1.Serialize(writer, rc);
 				writer.Close();
 				stringWriter.Close();
-				returnXMLSearch = null;
 				returnXMLSearch = new XmlDocument();
 				returnXMLSearch.LoadXml(stringWriter.ToString());
 				SerializeComplexParam(mainNode, returnXMLSearch);
@@ -1439,7 +1426,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetCategoryDomains", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -1543,7 +1529,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("FindCategoryIcons", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -1551,12 +1536,10 @@ namespace CCServerProxies.Content
 
 					XmlSerializer serializer1 = new System.Xml.Serialization.XmlSerializer(typeof(CategoryIcon[]));
 					stringWriter = new StringWriter();
-					writer = null;
 					writer = XmlWriter.Create(stringWriter, settings);
 					serializer1.Serialize(writer, rcFromRemote);
 					writer.Close();
 					stringWriter.Close();
-					returnDoc = null;
 					returnDoc = new XmlDocument();
 					returnDoc.LoadXml(stringWriter.ToString());
 					SerializeComplexParam(mainNode, returnDoc);
@@ -1898,7 +1881,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetCategory", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -2083,7 +2065,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetCategories", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -2367,7 +2348,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetTableOfContentsVersion", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -2491,7 +2471,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return values XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetAllFamilyAspects", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -2606,7 +2585,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return values XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetFamilyAspect", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -2777,7 +2755,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetFamilyAspectsByMonikers", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -2789,12 +2766,10 @@ namespace CCServerProxies.Content
 
 						XmlSerializer serializer1 = new System.Xml.Serialization.XmlSerializer(typeof(FamilyAspectsSerialize));
 						stringWriter = new StringWriter();
-						writer = null;
 						writer = XmlWriter.Create(stringWriter, settings);
 						serializer1.Serialize(writer, tempData);
 						writer.Close();
 						stringWriter.Close();
-						returnDoc = null;
 						returnDoc = new XmlDocument();
 						returnDoc.LoadXml(stringWriter.ToString());
 						SerializeComplexParam(mainNode, returnDoc);
@@ -2968,7 +2943,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return values XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetTableOfContents2", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -3046,7 +3020,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("NeedsUpdate", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -3142,14 +3115,14 @@ namespace CCServerProxies.Content
 				// BriefLibraryInfo is used as a value here: its fields are set straight on the
 				// array element without creating it first. ID 0 marks the single library in this
 				// table.
-				BriefLibraryInfo[] kbfReferredLibraries = new BriefLibraryInfo[1];
-				kbfReferredLibraries[0].LibraryId = libInfo.LibraryId;
-				kbfReferredLibraries[0].Language = strLocale;
-				kbfReferredLibraries[0].ID = 0;
-				kbfReferredLibraries[0].Icon = libInfo.Icon;
-				kbfReferredLibraries[0].ReadOnly = libInfo.ReadOnly;
-				kbfReferredLibraries[0].DisplayName = libInfo.DisplayName;
-				rc = Conversion.GetTocXmlDoc(secCtxt, tempToc, kbfReferredLibraries, strLocale).OuterXml;
+				BriefLibraryInfo[] referredLibraries = new BriefLibraryInfo[1];
+				referredLibraries[0].LibraryId = libInfo.LibraryId;
+				referredLibraries[0].Language = strLocale;
+				referredLibraries[0].ID = 0;
+				referredLibraries[0].Icon = libInfo.Icon;
+				referredLibraries[0].ReadOnly = libInfo.ReadOnly;
+				referredLibraries[0].DisplayName = libInfo.DisplayName;
+				rc = Conversion.GetTocXmlDoc(secCtxt, tempToc, referredLibraries, strLocale).OuterXml;
 
 				//Update cache
 				if (CacheManager.GetLibraryList(secCtxt, out libraryList) == true)
@@ -3191,7 +3164,7 @@ namespace CCServerProxies.Content
 
 				//The families may be in different libraries.
 				List<TableOfContents> tocs = new List<TableOfContents>();
-				List<Library> libaryListCheck = new List<Library>();
+				List<Library> libraryListCheck = new List<Library>();
 
 				LibraryList libraryList;
 				if (CacheManager.GetLibraryList(secCtxt, out libraryList) == true)
@@ -3213,7 +3186,7 @@ namespace CCServerProxies.Content
 							}
 							else if (CacheManager.CheckLibraryRevision(secCtxt, tempLibraryEntry) != null)
 							{
-								libaryListCheck.Add(tempLibraryEntry);
+								libraryListCheck.Add(tempLibraryEntry);
 							}
 						}
 
@@ -3229,13 +3202,13 @@ namespace CCServerProxies.Content
 									Library storedLib = libraryList.FindLibraryByGuid(kl.LibraryGuid);
 									if (storedLib == null)
 									{
-										storedLib = (Library)libraryList.CreateObject(Library.GetKeyFromClient(kl));
+										storedLib = libraryList.CreateObject(Library.GetKeyFromClient(kl));
 										libraryList.Add(storedLib);
 									}
 
 									//Cache the data
 									storedLib.FromClient(kl);
-									libaryListCheck.Add(storedLib);
+									libraryListCheck.Add(storedLib);
 								}
 							}
 						}
@@ -3244,7 +3217,7 @@ namespace CCServerProxies.Content
 						libraryList.EndUpdate();
 
 						//Check for cached file. We want to load this last so as to avoid discarding our update above on libraries
-						tempRc = libraryList.TocCache.Load(libaryListCheck.ToArray(), lang);
+						tempRc = libraryList.TocCache.Load(libraryListCheck.ToArray(), lang);
 						if (String.IsNullOrEmpty(tempRc) == false)
 						{
 							return tempRc; //Performance path
@@ -3256,7 +3229,7 @@ namespace CCServerProxies.Content
 					}
 
 					//Fetch remote data.
-					foreach (Library lib in libaryListCheck)
+					foreach (Library lib in libraryListCheck)
 					{
 						//Get data
 						TableOfContents toc = GetTableOfContents2(secCtxt, lib.LibraryName, lang);
@@ -3311,7 +3284,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return values XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetMergedTableOfContents", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -3319,12 +3291,10 @@ namespace CCServerProxies.Content
 
 						XmlSerializer serializer1 = new System.Xml.Serialization.XmlSerializer(typeof(TableOfContents));
 						stringWriter = new StringWriter();
-						writer = null;
 						writer = XmlWriter.Create(stringWriter, settings);
 						serializer1.Serialize(writer, rc);
 						writer.Close();
 						stringWriter.Close();
-						returnDoc = null;
 						returnDoc = new XmlDocument();
 						returnDoc.LoadXml(stringWriter.ToString());
 						SerializeComplexParam(mainNode, returnDoc);
@@ -3337,7 +3307,7 @@ namespace CCServerProxies.Content
 				//Update cache
 				if (CacheManager.GetLibraryList(secCtxt, out libraryList) == true)
 				{
-					libraryList.TocCache.Save(libaryListCheck.ToArray(), lang, tempRc);
+					libraryList.TocCache.Save(libraryListCheck.ToArray(), lang, tempRc);
 					CacheManager.ReleaseLibraryList(libraryList);
 				}
 
@@ -3372,22 +3342,22 @@ namespace CCServerProxies.Content
 						}
 						else
 						{
-							TOCFamily newFam = fams[fam.InternalName];
+							TOCFamily keptFam = fams[fam.InternalName];
 							// For a duplicate family the newer LastModifiedTime replaces the kept
 							// copy only in two cases: the kept copy has no source, or both have a
 							// source and the kept copy's source is not the library of the current
 							// table. Both times must parse as dates, or DateTime.Parse throws.
-							bool test = false;
-							if (newFam.FromSource == System.Guid.Empty)
+							bool mayReplace = false;
+							if (keptFam.FromSource == System.Guid.Empty)
 							{
-								test = true;
+								mayReplace = true;
 							}
-							else if (fam.FromSource != System.Guid.Empty && newFam.FromSource != toc.Libraries[0].InternalName)
+							else if (fam.FromSource != System.Guid.Empty && keptFam.FromSource != toc.Libraries[0].InternalName)
 							{
-								test = true;
+								mayReplace = true;
 							}
 
-							if (test && DateTime.Parse(fam.LastModifiedTime) > DateTime.Parse(newFam.LastModifiedTime))
+							if (mayReplace && DateTime.Parse(fam.LastModifiedTime) > DateTime.Parse(keptFam.LastModifiedTime))
 							{
 								fams[fam.InternalName] = fam;
 							}
@@ -3781,7 +3751,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetAllDirtyFamilies", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -3871,7 +3840,6 @@ namespace CCServerProxies.Content
 						DumpXML(xmlDoc, true);
 
 						//Dump return values XML
-						mainNode = null;
 						XmlDocument xmlDoc1 = GetXmlDoc("GetDerivedFamilyLinksByFamilyMonikers", out mainNode, false);
 
 						TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -3958,7 +3926,6 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("UpdateDerivedFamilyLink", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
@@ -4023,21 +3990,17 @@ namespace CCServerProxies.Content
 					DumpXML(xmlDoc, true);
 
 					//Dump return values XML
-					mainNode = null;
 					XmlDocument xmlDoc1 = GetXmlDoc("GetFamilyRowCatParams", out mainNode, false);
 
 					TimeSpan total = timeEnd.TimeOfDay.Subtract(timeStart.TimeOfDay);
 					SerializeParam(mainNode, "Time", total.TotalMilliseconds.ToString());
 
-					serializer = null;
 					serializer = new System.Xml.Serialization.XmlSerializer(typeof(CategoryParameterValue[]));
 					stringWriter = new StringWriter();
-					writer = null;
 					writer = XmlWriter.Create(stringWriter, settings);
 					serializer.Serialize(writer, rc);
 					writer.Close();
 					stringWriter.Close();
-					returnDoc = null;
 					returnDoc = new XmlDocument();
 					returnDoc.LoadXml(stringWriter.ToString());
 					SerializeComplexParam(mainNode, returnDoc);

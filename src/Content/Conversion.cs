@@ -124,7 +124,7 @@ namespace CCServerProxies.Content
 			Hashtable htFamDatatype = new Hashtable();
 			
 			// Get the Parts Sub-Category of Data Types
-			int ipdx = 0;
+			int index = 0;
 			TOCCategory tocRootDataTypes;
 			if (toc.Categories != null && toc.Categories.Length != 0)
 			{
@@ -133,9 +133,9 @@ namespace CCServerProxies.Content
 				// category scanned, so the test below is needed to tell which.
 				do
 				{
-					tocRootDataTypes = toc.Categories[ipdx++];
+					tocRootDataTypes = toc.Categories[index++];
 				} while (tocRootDataTypes.InternalName.ToString() != "23b78d0f-2648-40c6-8793-ca6db495c9e8" &&
-					toc.Categories.Length != ipdx);
+					toc.Categories.Length != index);
 
 				if (tocRootDataTypes.InternalName.ToString() == "23b78d0f-2648-40c6-8793-ca6db495c9e8")
 				{
@@ -143,12 +143,12 @@ namespace CCServerProxies.Content
 					// A null or empty SubCategories finds nothing. Only the first sub-category
 					// matching each id is read, because of the break.
 					int cats = tocRootDataTypes.SubCategories == null ? 0 : tocRootDataTypes.SubCategories.Length;
-					for (ipdx = 0; ipdx < cats; ipdx++)
+					for (index = 0; index < cats; index++)
 					{
-						tocDataTypes = tocRootDataTypes.SubCategories[ipdx];
+						tocDataTypes = tocRootDataTypes.SubCategories[index];
 						if (tocDataTypes.InternalName.ToString() == "c0e0b642-3bcb-4cc8-9e80-f96d35c4afa4")
 						{
-							// Push into the familiy 
+							// Push into the family 
 							if (tocDataTypes.Families == null) break; // no families - nothing found
 							// Hashtable.Add throws ArgumentException on a repeated key. A family
 							// listed twice in one sub-category, or under more than one of these
@@ -159,26 +159,24 @@ namespace CCServerProxies.Content
 					}
 
 					// Get Features
-					ipdx = 0;
-					for (ipdx = 0; ipdx < cats; ipdx++)
+					for (index = 0; index < cats; index++)
 					{
-						tocDataTypes = tocRootDataTypes.SubCategories[ipdx];
+						tocDataTypes = tocRootDataTypes.SubCategories[index];
 						if (tocDataTypes.InternalName.ToString() == "9ce1a3c8-5164-4421-8b65-e51b0a387cfc")
 						{
-							// Push into the familiy 
+							// Push into the family 
 							if (tocDataTypes.Families == null) break; // no families - nothing found
 							foreach (TOCFamilyRef tfr in tocDataTypes.Families) htFamDatatype.Add(tfr.InternalName, "FEATURE"); 
 							break;
 						}
 					}
 					// Get assemblies
-					ipdx = 0;
-					for (ipdx = 0; ipdx < cats; ipdx++)
+					for (index = 0; index < cats; index++)
 					{
-						tocDataTypes = tocRootDataTypes.SubCategories[ipdx];
+						tocDataTypes = tocRootDataTypes.SubCategories[index];
 						if (tocDataTypes.InternalName.ToString() == "66e288fb-56d2-46d1-abb3-55a0821a164b")
 						{
-							// Push into the familiy 
+							// Push into the family 
 							if (tocDataTypes.Families == null) break; // no families - nothing found
 							foreach (TOCFamilyRef tfr in tocDataTypes.Families) htFamDatatype.Add(tfr.InternalName, "ASSEMBLY"); 
 							break;
@@ -202,24 +200,24 @@ namespace CCServerProxies.Content
 			nodeTableOfContents.AppendChild(nodeLibraries);
 			foreach(TOCLibrary lib in toc.Libraries)
 			{
-				// The inner loop leaves ipdxLibInfo equal to libInfo.Length when no entry matches.
+				// The inner loop leaves libInfoIndex equal to libInfo.Length when no entry matches.
 				// Libraries without a BriefLibraryInfo entry are left out of the output entirely.
-				int ipdxLibInfo = 0;
+				int libInfoIndex = 0;
 				foreach (BriefLibraryInfo libinfo in libInfo)
 				{
 					if (libinfo.LibraryId == lib.InternalName) break;
-					ipdxLibInfo++;
+					libInfoIndex++;
 				}
-				if (ipdxLibInfo < libInfo.Length)
+				if (libInfoIndex < libInfo.Length)
 				{
 					XmlElement nodeLibrary = xmlToc.CreateElement("Library");
 					nodeLibrary.SetAttribute("AttachName", lib.DisplayName);
-					nodeLibrary.SetAttribute("DisplayName", libInfo[ipdxLibInfo].DisplayName);
+					nodeLibrary.SetAttribute("DisplayName", libInfo[libInfoIndex].DisplayName);
 					nodeLibrary.SetAttribute("InternalName", lib.InternalName.ToString());
 					nodeLibrary.SetAttribute("RevisionId", lib.RevisionId.ToString());
-					nodeLibrary.SetAttribute("DefaultLanguage", libInfo[ipdxLibInfo].Language);
-					nodeLibrary.SetAttribute("ReadOnly", libInfo[ipdxLibInfo].ReadOnly? "true" : "false");
-					nodeLibrary.SetAttribute("Icon", libInfo[ipdxLibInfo].Icon);
+					nodeLibrary.SetAttribute("DefaultLanguage", libInfo[libInfoIndex].Language);
+					nodeLibrary.SetAttribute("ReadOnly", libInfo[libInfoIndex].ReadOnly? "true" : "false");
+					nodeLibrary.SetAttribute("Icon", libInfo[libInfoIndex].Icon);
 					nodeLibraries.AppendChild(nodeLibrary);
 				}
 			}
