@@ -2093,7 +2093,7 @@ namespace CCServerProxies.Content
 		//Summary
 		// Delete a category and all its sub categories.
 		// Variables:
-		//    libName - Name of libary.
+		//    libName - Name of library.
 		//    domainName - Domain from which to delete.
 		//    categoryName - Category to delete.
 		public static void DeleteCategory(SecurityContext secCtxt, string libName, string strDomain, string categoryName)
@@ -4109,7 +4109,7 @@ namespace CCServerProxies.Content
 				return ProviderInterface(secCtx).GetCategoryParametersByCategory(secCtx, libName, categoryId, allCategoryParameters);
 			}
 		}
-		// returns category-penameters  by the given catecory
+		// returns category-parameters  by the given category
 
 		public static Guid[] GetCategoryParametersByParameter(SecurityContext secCtx, String libName, Guid parameterId)
 		{
@@ -4118,7 +4118,7 @@ namespace CCServerProxies.Content
 				return ProviderInterface(secCtx).GetCategoryParametersByParameter(secCtx, libName, parameterId);
 			}
 		}
-		// returns list of category-paramters for given parameter
+		// returns list of category-parameters for given parameter
 
 		public static string[] GetCategoryParameterPropertyValues(SecurityContext secCtx, String libName, Guid[] catParamIds, Guid[] props, String lang)
 		{
@@ -4189,7 +4189,7 @@ namespace CCServerProxies.Content
 				return ProviderInterface(secCtxt).GetCategoryPropertyValues(secCtxt, libName, CatIds, PropIds, lang);
 			}
 		}
-		// populates value for matching properties as specified in the guuid input array
+		// populates value for matching properties as specified in the guid input array
 
 		public static string GetCategoryTreeByFamily(SecurityContext secCtxt, String libName, Guid family, int treeType, String lang)
 		{
@@ -4198,7 +4198,7 @@ namespace CCServerProxies.Content
 				return ProviderInterface(secCtxt).GetCategoryTreeByFamily(secCtxt, libName, family, treeType, lang);
 			}
 		} 
-		// Retiurns Category as xml
+		// Returns Category as xml
 
 		public static void InvalidateCache(SecurityContext secCtx)
 		{

@@ -16,7 +16,7 @@ namespace CCServerProxies.Cache.Objects
 		public CategoryIcon(string key) : base(key)
 		{
 		}
-		#region Propterties
+		#region Properties
 		[CacheXmlIgnore]
 		public override string Key
 		{
@@ -35,7 +35,7 @@ namespace CCServerProxies.Cache.Objects
 			get { return m_internalName; }
 			protected set { m_internalName = value; }
 		}
-		#endregion //Propterties
+		#endregion //Properties
 		#region Base Members
 		public override void OnRemove()
 		{
@@ -175,7 +175,7 @@ namespace CCServerProxies.Cache.Objects
         {
             return internalName.ToString();
         }
-        #endregion Kety
+        #endregion Key
         #region ISimpleObjectConversion Members
         public bool ToClient(out CCServerProxies.Content.CategoryIcon icon)
         {

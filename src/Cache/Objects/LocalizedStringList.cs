@@ -15,7 +15,7 @@ namespace CCServerProxies.Cache.Objects
 		/// Linear scan comparing lowercased keys, so cost grows with the number of languages; the
 		/// first case-insensitive match wins.
 		/// </summary>
-		public bool FindIngoreCase(string key, out string value)
+		public bool FindIgnoreCase(string key, out string value)
 		{
 			OnVisit();
 			foreach (string caseKey in this.Map.Keys)
@@ -114,7 +114,7 @@ namespace CCServerProxies.Cache.Objects
 		{
 			OnVisit();
 			string value;
-			if (FindIngoreCase(key, out value))
+			if (FindIgnoreCase(key, out value))
 				return InternalToClient(null, key, value, out obj);
 			obj = new Value();
 			obj.lang = key;

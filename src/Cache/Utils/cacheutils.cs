@@ -253,7 +253,7 @@ namespace CCServerProxies.Cache.Utils
 		/// <summary>
 		/// Returns the current time as milliseconds
 		/// </summary>
-		/// <returns>Returns the current timde in milliseconds as unsigned integer</returns>
+		/// <returns>Returns the current time in milliseconds as unsigned integer</returns>
 		public static UInt32 GetCurrentTime()
 		{
 			// Truncated to 32 bits, so the value wraps. Compare values only by unsigned
