@@ -1183,15 +1183,15 @@ namespace CCServerProxies.Content
 					sLangIdxs = new string[iLanguageCount];
 					for (int i = 0; i < iLanguageCount; i++)
 					{
-						string family_asp_index = aspects[i].Index; // library index
-						sLangIdxs.SetValue(family_asp_index, i);
+						string langIdx = aspects[i].Index; // library index
+						sLangIdxs.SetValue(langIdx, i);
 					}
 
 					sLangXmls = new string[iCountDatas];
 					for (int i = 0; i < iCountDatas; i++)
 					{
-						string data_index = ConvertByteArrayToString(data[i]);
-						sLangXmls.SetValue(data_index, i);
+						string langXml = ConvertByteArrayToString(data[i]);
+						sLangXmls.SetValue(langXml, i);
 					}
 					return true; // Affects AddIn
 				}

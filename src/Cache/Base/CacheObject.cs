@@ -378,7 +378,7 @@ namespace CCServerProxies.Cache.Base
 
         bool m_isLoaded = false;
         CacheObject m_serializationRoot;
-        bool m_IsModified;
+        bool m_isModified;
         protected byte m_updatingCount;
 
         protected bool m_isRefreshRequired;
@@ -510,11 +510,11 @@ namespace CCServerProxies.Cache.Base
                 {
                     return this.SerializationRoot.IsModified;
                 }
-                return this.m_IsModified;
+                return this.m_isModified;
             }
             set
             {
-                this.m_IsModified = value;
+                this.m_isModified = value;
                 if (value && this.SerializationRoot != this)
                 {
                     this.SerializationRoot.IsModified = true;

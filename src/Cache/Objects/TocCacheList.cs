@@ -127,14 +127,14 @@ namespace CCServerProxies.Cache.Objects
 
 			string toc = null;
 			string key = GetKeyFromLibraries(libs, lang);
-			string rsvValue;
-			if (Find(key, out rsvValue))
+			string storedRev;
+			if (Find(key, out storedRev))
 			{
 				string rev = GetRevFromLibraries(libs);
 				string file = GetXmlFileName(key);
 				// A revision mismatch, including a null revision from a library awaiting refresh,
 				// evicts the entry and its file.
-				if (rsvValue == rev)
+				if (storedRev == rev)
 				{
 					if (key == m_tocStringCache.Key)
 						return m_tocStringCache.Value;
@@ -224,12 +224,12 @@ namespace CCServerProxies.Cache.Objects
 			arrCatIds = null;
 
 			string key = GetKeyFromLibraries(libs, lang);
-			string rsvValue;
+			string storedRev;
 			Dictionary<string, ArrayList> libCatMap;
 			// The category map is served only when the stored revision still matches, and clones
 			// are returned so callers cannot alter cached lists.
-			if (Find(key, out rsvValue) == true
-				&& GetRevFromLibraries(libs) == rsvValue
+			if (Find(key, out storedRev) == true
+				&& GetRevFromLibraries(libs) == storedRev
 				&& this.m_tocLibCatMap.TryGetValue(key, out libCatMap) == true)
 			{
 				libNames = new string[libCatMap.Count];
