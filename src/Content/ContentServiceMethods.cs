@@ -439,7 +439,7 @@ namespace CCServerProxies.Content
 				// update, and Guid.Empty means add. Because GetObjectVersion returns Guid.Empty on
 				// any error, a failed version lookup also leads to an add.
 				Guid idObject = new Guid(pack.@object[0].objectid);
-				Guid currentVersion = GetObjectVersion(secCtxt, libName, idObject, "http://www.autodesk.com/msd/plm/schema/library", "Family");
+				Guid currentVersion = GetObjectVersion(secCtxt, libName, idObject, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE);
 				bool bUpdate = (currentVersion != Guid.Empty);
 
 				PublishPackage(secCtxt, libName, strLanguage, srcLibId, srcFamId, srcRevId, pack, bUpdate);

@@ -62,12 +62,12 @@ namespace CCServerProxies.Tests
 		public void PublishAddsThenUpdates()
 		{
 			Publish(m_family, "Bolt");
-			Guid first = ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family");
+			Guid first = ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE);
 			Assert.NotEqual(Guid.Empty, first);
 			Assert.Contains("Bolt", Strings(m_family));
 
 			Publish(m_family, "Screw");
-			Assert.NotEqual(first, ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family"));
+			Assert.NotEqual(first, ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE));
 			Assert.Contains("Screw", Strings(m_family));
 			Assert.Single(ContentServiceMethods.GetAllFamilies(Ctx, "Lib"));
 		}
@@ -99,19 +99,19 @@ namespace CCServerProxies.Tests
 		public void AspectsAreAddedDeletedAndReadFresh()
 		{
 			Publish(m_family, "Bolt");
-			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", ""));
+			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, ""));
 			// The second answer comes from the cache and names the same aspects.
-			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", ""));
+			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, ""));
 
 			Guid revision = Guid.NewGuid();
 			ContentServiceMethods.AddFamilyAspect(Ctx, "Lib", m_family, revision, "FamilyStrings", "de-de", "xml", TestEnvironment.Utf8("<FamilyStrings DisplayName=\"Bolzen\"/>"));
-			Assert.Equal(revision, ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family"));
-			Assert.Equal(new[] { "de-de", "en-us" }, ContentServiceMethods.GetObjectDataIndexes(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", "", "FamilyStrings"));
+			Assert.Equal(revision, ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE));
+			Assert.Equal(new[] { "de-de", "en-us" }, ContentServiceMethods.GetObjectDataIndexes(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, "", "FamilyStrings"));
 			Assert.Contains("Bolzen", ContentServiceMethods.GetStringsByIndex(Ctx, "Lib", m_family, "FamilyStrings", "de-de"));
 
 			Family family = ContentServiceMethods.DeleteFamilyAspect(Ctx, "Lib", m_family, Guid.Empty, "FamilyStrings", "de-de");
 			Assert.NotEqual(revision, family.RevisionId);
-			Assert.Equal(new[] { "en-us" }, ContentServiceMethods.GetObjectDataIndexes(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", "", "FamilyStrings"));
+			Assert.Equal(new[] { "en-us" }, ContentServiceMethods.GetObjectDataIndexes(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, "", "FamilyStrings"));
 			Assert.Equal("", ContentServiceMethods.GetStringsByIndex(Ctx, "Lib", m_family, "FamilyStrings", "de-de"));
 		}
 
@@ -122,10 +122,10 @@ namespace CCServerProxies.Tests
 			Guid second = Guid.NewGuid();
 			Publish(second, "Nut");
 
-			Package one = ContentServiceMethods.GetObjectData(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", "", "FamilyStrings", "en-us");
+			Package one = ContentServiceMethods.GetObjectData(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, "", "FamilyStrings", "en-us");
 			Assert.Equal(m_family.ToString(), one.@object[0].objectid);
 			Assert.Contains("Bolt", Encoding.UTF8.GetString(one.@object[0].type[0].packet[0].data.Value));
-			Package all = ContentServiceMethods.GetAllObjectData(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family", null);
+			Package all = ContentServiceMethods.GetAllObjectData(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, null);
 			Assert.Equal(2, all.@object[0].type[0].packet.Length);
 
 			string[] langs, xmls;
@@ -179,7 +179,7 @@ namespace CCServerProxies.Tests
 			Publish(m_family, "Bolt");
 			Assert.Contains("Bolt", Strings(m_family));
 			ContentServiceMethods.DeleteObject(Ctx, "Lib", m_family);
-			Assert.Equal(Guid.Empty, ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, "Family"));
+			Assert.Equal(Guid.Empty, ContentServiceMethods.GetObjectVersion(Ctx, "Lib", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE));
 			Assert.Null(ContentServiceMethods.GetFamilyByMoniker(Ctx, "Lib", m_family));
 			Assert.Equal("", Strings(m_family));
 			Assert.Empty(ContentServiceMethods.GetAllFamilies(Ctx, "Lib"));
@@ -190,7 +190,7 @@ namespace CCServerProxies.Tests
 		{
 			KnowledgeLibrary.KnowledgeLibrary source = m_env.CreateLibrary("Source");
 			ContentServiceMethods.PublishPackage(Ctx, "Source", "en-us", TestEnvironment.FamilyPackage(m_family, "Bolt", "ISO", new Guid[0], ""));
-			Guid srcRevision = ContentServiceMethods.GetObjectVersion(Ctx, "Source", m_family, CacheUtil.LIBRARY_URI, "Family");
+			Guid srcRevision = ContentServiceMethods.GetObjectVersion(Ctx, "Source", m_family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE);
 
 			Family derived = ContentServiceMethods.AddDerivedFamily(Ctx, "Lib", source.Id, m_family);
 			Assert.Equal(m_family, derived.FamilyId);

@@ -118,8 +118,8 @@ namespace CCServerProxies.Tests
 				new[] { TestEnvironment.Aspect("Model", "") }, new[] { new byte[] { 5 } });
 
 			ContentServiceMethods.AddFamilyAspect(m_ctx, m_lib, family, Guid.Empty, "FamilyStrings", "de-de", "xml", TestEnvironment.Utf8("<FamilyStrings DisplayName=\"Schraube\"/>"));
-			Assert.Equal(new[] { "de-de", "en-us" }, ContentServiceMethods.GetObjectDataIndexes(m_ctx, m_lib, family, CacheUtil.LIBRARY_URI, "Family", "", "FamilyStrings"));
-			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(m_ctx, m_lib, family, CacheUtil.LIBRARY_URI, "Family", ""));
+			Assert.Equal(new[] { "de-de", "en-us" }, ContentServiceMethods.GetObjectDataIndexes(m_ctx, m_lib, family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, "", "FamilyStrings"));
+			Assert.Equal(new[] { "FamilyStrings" }, ContentServiceMethods.GetObjectDataAspects(m_ctx, m_lib, family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE, ""));
 			Assert.NotNull(ContentServiceMethods.DeleteFamilyAspect(m_ctx, m_lib, family, Guid.Empty, "FamilyStrings", "de-de"));
 			byte[][] datas;
 			Assert.Equal(2, ContentServiceMethods.GetAllFamilyAspects(m_ctx, m_lib, family, out datas).Length);
@@ -127,7 +127,7 @@ namespace CCServerProxies.Tests
 			Assert.Contains("Screw", System.Text.Encoding.UTF8.GetString(datas[1]));
 
 			ContentServiceMethods.DeleteObject(m_ctx, m_lib, family);
-			Assert.Equal(Guid.Empty, ContentServiceMethods.GetObjectVersion(m_ctx, m_lib, family, CacheUtil.LIBRARY_URI, "Family"));
+			Assert.Equal(Guid.Empty, ContentServiceMethods.GetObjectVersion(m_ctx, m_lib, family, CacheUtil.LIBRARY_URI, CacheUtil.FAMILY_TYPE));
 		}
 
 		[Fact]

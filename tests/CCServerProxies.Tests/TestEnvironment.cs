@@ -74,7 +74,7 @@ namespace CCServerProxies.Tests
 			foreach (Guid category in categories)
 				index.Append("<Category InternalName=\"" + category + "\"/>");
 			index.Append(rows + "</FamilyIndex>");
-			Package pack = Conversion.GetNewPackage(family, Guid.Empty, Cache.Utils.CacheUtil.LIBRARY_URI, "Family");
+			Package pack = Conversion.GetNewPackage(family, Guid.Empty, Cache.Utils.CacheUtil.LIBRARY_URI, Cache.Utils.CacheUtil.FAMILY_TYPE);
 			Conversion.AddFamilyAspectsToPackage(pack, new FamilyAspect[] { Aspect("FamilyStrings", Lang), Aspect("FamilyIndex", "") }, "",
 				new byte[][] { Utf8("<FamilyStrings DisplayName=\"" + displayName + "\" Description=\"About " + displayName + "\"/>"), Utf8(index.ToString()) });
 			return pack;

@@ -232,7 +232,7 @@ namespace CCServerProxies.Cache.Objects
 		/// Stored in a per-library subfolder named after the key; OnRemove deletes that whole
 		/// folder.
 		/// </summary>
-		[CacheXmlFullPath("@Key\\Families.xml")]
+		[CacheXmlFullPath("@Key\\" + CacheUtil.FAMILIES)]
 		public FamilyList Families
 		{
 			get {
@@ -243,7 +243,7 @@ namespace CCServerProxies.Cache.Objects
 		}
 
         private RootCategoryList m_categories;
-        [CacheXmlFullPath("@Key\\Categories.xml")]
+        [CacheXmlFullPath("@Key\\" + CacheUtil.CATEGORIES)]
         public RootCategoryList Categories
         {
             get {
@@ -254,7 +254,7 @@ namespace CCServerProxies.Cache.Objects
         }
 
         private DomainList m_domains;
-        [CacheXmlFullPath("@Key\\Domains.xml")]
+        [CacheXmlFullPath("@Key\\" + CacheUtil.DOMAINS)]
         public DomainList Domains
         {
             get {

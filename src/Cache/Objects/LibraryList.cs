@@ -11,7 +11,7 @@ namespace CCServerProxies.Cache.Objects {
                 base(key) {
             // The XML file sits inside a folder named by the list key, so each key gets its own
             // LibraryList.xml.
-            this.SerializationFileRaw = System.IO.Path.Combine(key, "LibraryList.xml");
+            this.SerializationFileRaw = System.IO.Path.Combine(key, CCServerProxies.Cache.Utils.CacheUtil.LIBRARYLIST);
         }
         
         public bool ToClient(out CCServerProxies.Content.TOCLibrary[] objs, bool isFully) {
@@ -73,7 +73,7 @@ namespace CCServerProxies.Cache.Objects {
         /// The TOC cache is saved to its own file below the list folder, not inside
         /// LibraryList.xml.
         /// </summary>
-        [CCServerProxies.Cache.Base.CacheXmlFullPath("Tocs\\TocCache.xml")]
+        [CCServerProxies.Cache.Base.CacheXmlFullPath(CCServerProxies.Cache.Utils.CacheUtil.TOCCACHEFILE)]
         public TocCacheList TocCache {
             get {
                 // Created lazily on first access through InitializeProperty.
