@@ -466,7 +466,7 @@ namespace CCServerProxies.Cache.Objects
             missingState = GetMissingState(requestState);
             // Defensive second check; a nonzero result means the cache holds only part of what was
             // asked for.
-            if (missingState != 0)
+            if (missingState != STAT_NONE)
             {
                 // Never send partial back to client
                 return false;
@@ -520,14 +520,14 @@ namespace CCServerProxies.Cache.Objects
 
             // Parameters are always requested in their non-TOC form; display names are added only
             // when the category request includes them.
-            byte requestParentsState = Objects.CategoryParameter.STAT_NONTOCPARAM;
+            byte requestParamsState = Objects.CategoryParameter.STAT_NONTOCPARAM;
             if (CacheUtil.HasState(requestState, STAT_DISPLAYNAMES))
             {
                 if (!DisplayNames.ToClient(out category.DisplayName, true))
                 {
                     return false;
                 }
-                requestParentsState |= Objects.CategoryParameter.STAT_DISPLAYNAMES;
+                requestParamsState |= Objects.CategoryParameter.STAT_DISPLAYNAMES;
             }
 
             if (CacheUtil.HasState(requestState, STAT_PARAMETERS))
@@ -536,7 +536,7 @@ namespace CCServerProxies.Cache.Objects
                 {
                     category.CategoryParameter = new CCServerProxies.Content.CategoryParameter[0];
                 }
-                else if (!Parameters.ToClient(lang, requestParentsState, out category.CategoryParameter, true))
+                else if (!Parameters.ToClient(lang, requestParamsState, out category.CategoryParameter, true))
                 {
                     return false;
                 }

@@ -462,7 +462,7 @@ namespace CCServerProxies.Cache.Objects
             }
 
             missingState = GetMissingState(requestState);
-            if (missingState != 0)
+            if (missingState != STAT_NONE)
             {
                 return false;
             }
