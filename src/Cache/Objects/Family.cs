@@ -347,11 +347,11 @@ namespace CCServerProxies.Cache.Objects
             family.HealthStatusSpecified = HealthStatusSpecified;
             return (true);
         }
-		public bool ToClient(out Content.DerivedFamilyLink family)
+		public bool ToClient(out Content.DerivedFamilyLink link)
 		{
 			// indicate interest
 			this.OnVisit();
-			family = null;
+			link = null;
 			// Check the State
 			if (IsRefreshRequired)
 				return false;
@@ -364,15 +364,15 @@ namespace CCServerProxies.Cache.Objects
 			// Success with a null link means the family has no source library.
 			if (FromSource == Guid.Empty)
 				return true;
-			family = new Content.DerivedFamilyLink();
-			family.Active = Active;
-			family.Id = Id;
-			family.SrcLibrary = FromSource;
-			family.SrcLibrarySpecified = FromSourceSpecified;
-			family.SrcMoniker = SourceMoniker;
-			family.SrcMonikerSpecified = FromSourceSpecified;
-			family.SrcRevisionId = SourceRevisionId;
-			family.SrcRevisionIdSpecified = FromSourceSpecified;
+			link = new Content.DerivedFamilyLink();
+			link.Active = Active;
+			link.Id = Id;
+			link.SrcLibrary = FromSource;
+			link.SrcLibrarySpecified = FromSourceSpecified;
+			link.SrcMoniker = SourceMoniker;
+			link.SrcMonikerSpecified = FromSourceSpecified;
+			link.SrcRevisionId = SourceRevisionId;
+			link.SrcRevisionIdSpecified = FromSourceSpecified;
 			return (true);
 
 		}
@@ -438,7 +438,7 @@ namespace CCServerProxies.Cache.Objects
 			CheckRevision(family.RevisionId);
 			EndUpdate();
 		}
-		public void FromClient(Content.DerivedFamilyLink family)
+		public void FromClient(Content.DerivedFamilyLink link)
 		{
 			// indicate interest
 			this.OnVisit();
@@ -447,7 +447,7 @@ namespace CCServerProxies.Cache.Objects
 			// When table-of-contents data already exists and the server reports no source, the
 			// derived bit is not set, so later calls still reach the check above; a pending
 			// refresh leaves the link untouched.
-			if (HasState(STAT_TOCFAM) && !HasState(STAT_DERIVEDFAM) && family.SrcLibrary == Guid.Empty)
+			if (HasState(STAT_TOCFAM) && !HasState(STAT_DERIVEDFAM) && link.SrcLibrary == Guid.Empty)
 			{
 				if (!IsRefreshRequired)
 					FromSourceSpecified = false;
@@ -461,7 +461,7 @@ namespace CCServerProxies.Cache.Objects
 					AddState(STAT_DERIVEDFAM);
 				IsRefreshRequired = false;
 
-				if (family.SrcLibrary == Guid.Empty)
+				if (link.SrcLibrary == Guid.Empty)
 				{
 					// Setting FromSource creates a link object that the next line removes again,
 					// leaving no link.
@@ -470,12 +470,12 @@ namespace CCServerProxies.Cache.Objects
 				}
 				else
 				{
-					Active = family.Active;
-					Id = family.Id;
-					FromSource = family.SrcLibrary;
-					FromSourceSpecified = family.SrcLibrarySpecified;
-					SourceMoniker = family.SrcMoniker;
-					SourceRevisionId = family.SrcRevisionId;
+					Active = link.Active;
+					Id = link.Id;
+					FromSource = link.SrcLibrary;
+					FromSourceSpecified = link.SrcLibrarySpecified;
+					SourceMoniker = link.SrcMoniker;
+					SourceRevisionId = link.SrcRevisionId;
 				}
 				
 				// The link carries no revision, so the last known server revision becomes the
