@@ -89,7 +89,7 @@ namespace CCServerProxies.Remote
 			{
 				string reply = new StreamReader(response.Content.ReadAsStream()).ReadToEnd();
 				if (!response.IsSuccessStatusCode)
-					throw new Exception("The content server failed " + methodName + ": " + (string)Read(reply, new List<Type> { typeof(string) })[0]);
+					throw new Exception("The content server failed " + methodName + ": " + Read(reply, new List<Type> { typeof(string) })[0]);
 				return Read(reply, ReplyTypes(method)).ToArray();
 			}
 		}

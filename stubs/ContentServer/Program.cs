@@ -34,27 +34,27 @@ namespace ContentServer
 			Console.WriteLine("Listening on 127.0.0.1:" + args[0]);
 			while (true)
 			{
-				HttpListenerContext request = listener.GetContext();
-				string[] path = request.Request.Url.AbsolutePath.Trim('/').Split('/');
+				HttpListenerContext call = listener.GetContext();
+				string[] path = call.Request.Url.AbsolutePath.Trim('/').Split('/');
 				string reply;
 				try
 				{
 					object service = services[path[0]];
 					Type serviceType = service.GetType().GetInterfaces()[0];
-					reply = Answer(service, serviceType.GetMethod(path[1]), context, new StreamReader(request.Request.InputStream).ReadToEnd());
-					request.Response.StatusCode = 200;
+					reply = Answer(service, serviceType.GetMethod(path[1]), context, new StreamReader(call.Request.InputStream).ReadToEnd());
+					call.Response.StatusCode = 200;
 				}
 				catch (Exception e)
 				{
 					if (e is TargetInvocationException)
 						e = e.InnerException;
 					reply = Protocol.Write("Error", new List<Type> { typeof(string) }, new List<object> { e.GetType().Name + ": " + e.Message });
-					request.Response.StatusCode = 500;
+					call.Response.StatusCode = 500;
 				}
 				byte[] body = Encoding.UTF8.GetBytes(reply);
-				request.Response.ContentType = "text/xml";
-				request.Response.OutputStream.Write(body, 0, body.Length);
-				request.Response.Close();
+				call.Response.ContentType = "text/xml";
+				call.Response.OutputStream.Write(body, 0, body.Length);
+				call.Response.Close();
 			}
 		}
 
