@@ -4020,7 +4020,7 @@ namespace CCServerProxies.Content
 			public string[] rowIds;
 		}
 
-		#region separabletrace methods
+		#region Trace methods
 		private static XmlDocument GetXmlDoc(string methodName, out XmlElement mainNode, bool isInputXML)
 		{
 			XmlDocument xmlDoc = new XmlDocument();
@@ -4074,14 +4074,14 @@ namespace CCServerProxies.Content
 		private static void DumpOutputXMLWithTimeOnly(string methodName, DateTime startTime, DateTime endTime)
 		{
 			XmlElement mainNode = null;
-			XmlDocument xmlDoc1 = GetXmlDoc(methodName, out mainNode, false);
+			XmlDocument xmlDoc = GetXmlDoc(methodName, out mainNode, false);
 		
 			// Only the time of day is compared. A call that spans midnight gives a negative
 			// duration, for example 23:59:59.900 to 00:00:00.100 gives about -86399800 ms.
 			TimeSpan total = endTime.TimeOfDay.Subtract(startTime.TimeOfDay);
 			SerializeParam(mainNode, "Time", total.TotalMilliseconds.ToString());
 
-			DumpXML(xmlDoc1, false);
+			DumpXML(xmlDoc, false);
 		}
 
 		#endregion
