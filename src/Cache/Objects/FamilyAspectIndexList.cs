@@ -43,7 +43,7 @@ namespace CCServerProxies.Cache.Objects {
                         this.IsModified = true;
                     }
                     else {
-                        var areEqual = false;
+                        var areDifferent = false;
                         var objIndexNames = new System.Collections.Generic.List<string>();
                         objIndexNames.AddRange(obj);
                         // IsModified becomes true only when the counts differ or a new name is
@@ -51,15 +51,15 @@ namespace CCServerProxies.Cache.Objects {
                         if ((objIndexNames.Count == currentIndexNames.Count)) {
                             foreach (var indexName in objIndexNames) {
                                 if ((currentIndexNames.Contains(indexName) == false)) {
-                                    areEqual = true;
+                                    areDifferent = true;
                                     break;
                                 }
                             }
                         }
                         else {
-                            areEqual = true;
+                            areDifferent = true;
                         }
-                        this.IsModified = areEqual;
+                        this.IsModified = areDifferent;
                     }
                 }
                 else {
