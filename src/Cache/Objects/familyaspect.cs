@@ -1,7 +1,7 @@
 using System;
 using CCServerProxies.Cache.Base;
 using System.IO;
-using FileAspect = CCServerProxies.Content.FamilyAspect;
+using ClientAspect = CCServerProxies.Content.FamilyAspect;
 
 namespace CCServerProxies.Cache.Objects
 {
@@ -9,7 +9,7 @@ namespace CCServerProxies.Cache.Objects
 	/// Aspect metadata is kept in the cache XML, and the raw bytes go in a separate file under
 	/// SerializationFolder\format.
 	/// </summary>
-	class FamilyAspect : CacheObject, ISimpleObjectConversion<FileAspect>,
+	class FamilyAspect : CacheObject, ISimpleObjectConversion<ClientAspect>,
 		ISimpleObjectConversion<byte[]>
 	{
 		string m_aspectName = Utils.CacheUtil.EmptyString;
@@ -129,11 +129,11 @@ namespace CCServerProxies.Cache.Objects
 				try
 				{
 					fStream = File.Open(dataFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
-					byte[] imgData = new byte[fStream.Length];
+					byte[] data = new byte[fStream.Length];
 
-					fStream.ReadExactly(imgData);
+					fStream.ReadExactly(data);
 
-					return imgData;
+					return data;
 				}
 				catch
 				{
@@ -224,7 +224,7 @@ namespace CCServerProxies.Cache.Objects
 		#endregion
 
 		#region Public Static Members
-        public static string GetKeyFromClient(FileAspect obj)
+        public static string GetKeyFromClient(ClientAspect obj)
         {
             return GetKeyFromClient(obj.AspectName, obj.Index);
         }
@@ -259,9 +259,9 @@ namespace CCServerProxies.Cache.Objects
         }
 		#endregion
 
-		#region ISimpleObjectConversion<FileAspect> Members
+		#region ISimpleObjectConversion<ClientAspect> Members
 
-		public bool ToClient(out FileAspect obj)
+		public bool ToClient(out ClientAspect obj)
 		{
 			OnVisit();
 
@@ -271,7 +271,7 @@ namespace CCServerProxies.Cache.Objects
 			if (!HasState(STAT_ALL) || IsRefreshRequired)
 				return false;
 
-			obj = new FileAspect();
+			obj = new ClientAspect();
 
 			obj.AspectName = AspectName;
 			obj.Format = Format;
@@ -299,8 +299,8 @@ namespace CCServerProxies.Cache.Objects
 
 		#endregion
 
-		#region FileAspect-> CacheObject
-		public void FromClient(FileAspect aspect)
+		#region ClientAspect-> CacheObject
+		public void FromClient(ClientAspect aspect)
 		{
 			OnVisit();
 
@@ -313,7 +313,7 @@ namespace CCServerProxies.Cache.Objects
 			SetState(STAT_ALL);
 
 			EndUpdate();
-		} // FromClient() FileAspect
+		} // FromClient() ClientAspect
 
 		public void FromClient(byte[] data)
 		{
