@@ -162,7 +162,7 @@ namespace CCServerProxies.KnowledgeLibrary
             {
                 // The cache is searched by id because only the id is known here; the entry is then
                 // removed by its own key.
-                Cache.Objects.Library lib = (Cache.Objects.Library)list.FindLibraryById(libraryId);
+                Cache.Objects.Library lib = list.FindLibraryById(libraryId);
                 if (lib != null)
                 {
                     list.Remove(lib.Key);
