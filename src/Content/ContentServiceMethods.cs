@@ -1899,8 +1899,7 @@ namespace CCServerProxies.Content
 					SerializeComplexParam(mainNode, returnDoc);
 					DumpXML(xmlDoc1, false);
 				}
-				rc = result;
-				return rc;
+				return result;
 			}
 		}
 

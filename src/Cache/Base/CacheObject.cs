@@ -590,8 +590,7 @@ namespace CCServerProxies.Cache.Base
         {
             // Replaces every occurrence of "@Key" with this object's Key. For example,
             // "items/@Key.xml" with Key "42" becomes "items/42.xml".
-            string result = raw.Replace("@Key", this.Key);
-            return result;
+            return raw.Replace("@Key", this.Key);
         }
 
         /// <summary>
@@ -616,8 +615,7 @@ namespace CCServerProxies.Cache.Base
                 parsedRaw = this.SerializationFileRaw;
                 parentFolder = CacheUtil.CacheRootFolder;
             }
-            string result = Path.Combine(parentFolder, parsedRaw.Replace('\\', Path.DirectorySeparatorChar));
-            return result;
+            return Path.Combine(parentFolder, parsedRaw.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         /// <summary>
@@ -718,8 +716,7 @@ namespace CCServerProxies.Cache.Base
             string xmlPath = this.GetSerializationFilePath();
             if (File.Exists(xmlPath))
             {
-                CacheXmlReader reader = new CacheXmlReader(xmlPath);
-                return reader;
+                return new CacheXmlReader(xmlPath);
             }
             return null;
         }
@@ -906,8 +903,7 @@ namespace CCServerProxies.Cache.Base
                 File.Delete(xmlPath);
             }
 
-            CacheXmlWriter writer = new CacheXmlWriter(xmlPath);
-            return writer;
+            return new CacheXmlWriter(xmlPath);
         }
 
         /// <summary>
