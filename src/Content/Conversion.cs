@@ -52,9 +52,9 @@ namespace CCServerProxies.Content
 				{
 					fa.Format = pps[i].data.format;
 					fa.Index = pps[i].index;
-					blobs[i] = (byte[])(pps[i].data.Value);
+					blobs[i] = pps[i].data.Value;
 				}
-				aspects[i] = fa;		// ingore namespace.  Aspects will always have namespace = ""
+				aspects[i] = fa;		// ignore namespace.  Aspects will always have namespace = ""
 			}
 		}
 		/// <summary>
